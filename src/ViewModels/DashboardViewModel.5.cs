@@ -1,0 +1,219 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using LiveChartsCore;
+using LiveChartsCore.SkiaSharpView;
+using LiveChartsCore.SkiaSharpView.Drawing.Geometries;
+using Microsoft.EntityFrameworkCore;
+using Prilenia.Data;
+using Prilenia.Data.Enums;
+using Prilenia.Data.Models;
+
+namespace Prilenia.UI.ViewModels;
+
+public partial class DashboardViewModel : ObservableObject
+{
+    private async Task AddTopMerchantInsightAsync(DateTime thisStart, DateTime thisEnd)
+    {
+        var query = _db.Transactions.SpendingOnly();
+        if (Scope is { } tmScope)
+            query = query.Where(t => t.Account.OwnerType == tmScope);
+
+        var topMerchants = await query
+            .Where(t => !string.IsNullOrEmpty(t.MerchantName)
+                     && t.TransactionDate >= thisStart
+                     && t.TransactionDate <  thisEnd)
+            .Select(t => new { t.Amount, t.MerchantName })
+            .ToListAsync();
+
+        if (topMerchants.Count > 0)
+        {
+            // Grouping runs in memory on the fetched rows; the absolute value of each merchant's
+            // net sum ranks them.
+            var top = topMerchants
+                .GroupBy(t => t.MerchantName!)
+                .Select(g => new { Merchant = g.Key, Total = Math.Abs(g.Sum(r => r.Amount)), Count = g.Count() })
+                .OrderByDescending(x => x.Total)
+                .FirstOrDefault();
+            // Merchants totalling under 50 produce no insight card.
+            if (top != null && top.Total >= 50)
+                Insights.Add(new InsightCard("\uE719",
+                    "Top merchant",
+                    $"{top.Merchant}: ${top.Total:N0} across {top.Count} transaction{(top.Count == 1 ? "" : "s")}",
+                    "#1E6EC8"));
+        }
+    }
+
+    private async Task LoadAccountsAsync()
+    {
+        // Copied to a local so the query captures one value even if Scope changes during the
+        // await.
+        var scope = Scope;
+        var all = await _db.Accounts.Where(a => a.IsActive)
+            .Where(a => scope == null || a.OwnerType == scope)
+            .OrderBy(a => a.AccountType).ToListAsync();
+
+        // Investment total — crypto shows quantity × price
+        decimal investTotal = 0;
+        // Assets carry no owner type here, so investments are counted only in the unscoped view; a
+        // failed load leaves the total at zero.
+        if (scope == null)
+        {
+            try
+            {
+                var assets = await _db.Assets.Where(a => a.IsActive).ToListAsync();
+                foreach (var a in assets)
+                    investTotal += (a.AssetType == AssetType.Cryptocurrency && a.CryptoQty != null && a.LivePrice != null)
+                        ? a.CryptoQty.Value * a.LivePrice.Value
+                        : a.CurrentValue;
+            }
+            catch { }
+        }
+
+        decimal assets2 = 0, debt = 0, debtInterest = 0;
+        decimal maxApr = 0; string maxAprName = "";
+        Accounts.Clear();
+        foreach (var a in all)
+        {
+            Accounts.Add(new AccountSummaryItem
+            {
+                Name = a.Name,
+                Institution = a.InstitutionName ?? "",
+                Balance = a.Balance,
+                BalanceDisplay = $"{(a.Balance < 0 ? "-" : "")}${Math.Abs(a.Balance):N2}",
+                IsDebt = a.Balance < 0,
+                TypeLabel = FormatType(a.AccountType.ToString()),
+                OwnerLabel = a.OwnerType == OwnerType.Business ? "Business" : "Personal",
+            });
+
+            if (a.Balance >= 0) assets2 += a.Balance;
+            else
+            {
+                debt += Math.Abs(a.Balance);
+                // The Balance < 0 test repeats the branch condition; only debt accounts with a
+                // rate add interest.
+                if (a.InterestRate != null && a.Balance < 0)
+                {
+                    // InterestRate is an annual fraction, so a 0.24 rate on -1,000 adds 1,000 ×
+                    // 0.02 = 20 a month.
+                    debtInterest += Math.Abs(a.Balance) * (a.InterestRate.Value / 12m);
+                    if (a.InterestRate.Value > maxApr) { maxApr = a.InterestRate.Value; maxAprName = a.Name; }
+                }
+            }
+        }
+
+        var totalAssets = assets2 + investTotal;
+        TotalAssets = $"${totalAssets:N0}";
+        TotalDebt = $"${debt:N0}";
+        var net = totalAssets - debt;
+        NetWorth = $"{(net < 0 ? "-" : "")}${Math.Abs(net):N0}";
+        NetWorthColor = net < 0 ? "#C0392B" : "#1A7A3C";
+
+        HighestAprName = maxAprName;
+        // A blank string hides the APR line when no debt account has a positive rate.
+        HighestAprValue = maxApr > 0 ? $"{maxApr * 100:N2}% APR" : "";
+        EstimatedMonthlyInterest = debtInterest > 0 ? $"~${debtInterest:N0}/mo interest" : "";
+
+        // Cash on hand = spending/checking/cash only (not savings, debt, investments)
+        decimal cashOnHand = all
+            .Where(a => a.AccountType is AccountType.Checking or AccountType.Cash)
+            .Sum(a => a.Balance);
+        decimal savingsBalance = all
+            .Where(a => a.AccountType == AccountType.Savings)
+            .Sum(a => a.Balance);
+
+        // Track raw value for projection
+        _cashOnHandRaw = cashOnHand;
+        CashOnHand = $"{(cashOnHand < 0 ? "-" : "")}${Math.Abs(cashOnHand):N2}";
+        CashSubline = savingsBalance > 0
+            ? $"in checking · +${savingsBalance:N0} in savings"
+            : "in checking accounts";
+
+        CashAfterBills = "";
+    }
+
+    private async Task LoadSpendingTrendAsync()
+    {
+        var end = DateTime.Today;
+        var start = new DateTime(end.Year, end.Month, 1);
+        var daysInMonth = DateTime.DaysInMonth(end.Year, end.Month);
+
+        List<double>? typical = null;
+        try
+        {
+            // A failure here leaves typical null, and the chart falls back to plain daily totals.
+            typical = await _aiFraudService.GetTypicalDailyCurveAsync(27);
+        }
+        catch { }
+
+        try
+        {
+            var txs = await TxByScope()
+                .SpendingOnly()
+                .Where(t => t.TransactionDate >= start && t.TransactionDate <= end)
+                .Select(t => new { t.Amount, t.TransactionDate.Date })
+                .ToListAsync();
+
+            // Spending amounts are summed per calendar day and then made positive, so refunds
+            // inside a day reduce that day's total.
+            var byDay = txs.GroupBy(t => t.Date).ToDictionary(g => g.Key, g => Math.Abs(g.Sum(t => t.Amount)));
+
+            var dailyTotals = new List<double>();
+            // Days with no spending still get a zero entry, keeping the list index equal to the
+            // day offset from the first of the month.
+            for (var d = start.Date; d <= end.Date; d = d.AddDays(1))
+                dailyTotals.Add((double)(byDay.TryGetValue(d, out var v) ? v : 0m));
+
+            if (typical != null)
+            {
+                double cum = 0;
+                // Index 0 is a leading zero, so each later point i+1 pairs with day i: actual
+                // daily totals for days already elapsed, then the running sum of the typical curve
+                // for the rest.
+                var chartData = new List<double> { 0.0 };
+                for (int i = 0; i < typical.Count; i++)
+                {
+                    cum += typical[i];
+                    // Past today the value switches from a single day's spend to a cumulative
+                    // typical amount, so the two halves of the series measure different things.
+                    chartData.Add(i < dailyTotals.Count ? dailyTotals[i] : cum);
+                }
+                SpendingTrendValues = chartData.ToArray();
+            }
+            else
+            {
+                SpendingTrendValues = dailyTotals.ToArray();
+            }
+
+            var first = start;
+            // With a typical curve the series has one extra point, so the tooltip table gets an
+            // extra slot holding the first day of next month.
+            var dateByIndex = new DateTime[typical != null ? daysInMonth + 1 : daysInMonth];
+            for (var i = 0; i < daysInMonth; i++)
+                dateByIndex[i] = first.AddDays(i);
+            if (typical != null)
+                dateByIndex[daysInMonth] = first.AddMonths(1);
+
+            SpendingTrendTooltip = new LiveChartsCore.Kernel.LvcPoint(200f, 100f);
+            SpendingTrendLabelFormatter = value =>
+            {
+                var idx = (int)Math.Round(value);
+                // Labels run to at least the full month when a typical curve exists; without one
+                // they stop at today.
+                var days = typical != null ? Math.Max(daysInMonth, dailyTotals.Count) : dailyTotals.Count;
+                if (idx < 0 || idx >= days) return "";
+                var d = first.AddDays(idx);
+                // Only these five day numbers get a label, which keeps the axis to about one tick
+                // a week.
+                return (d.Day == 1 || d.Day == 8 || d.Day == 15 || d.Day == 22 || d.Day == 28)
+                    ? d.ToString("MMM d") : "";
+            };
+            SpendingTrendTooltipFormatter = chartPoint =>
+            {
+                var coord = chartPoint.Coordinate;
+                var idx = (int)Math.Round(coord.SecondaryValue);
+                var dateLabel = idx >= 0 && idx < dateByIndex.Length ? dateByIndex[idx].ToString("MMM d") : "";
+                return $"{dateLabel}  ${coord.PrimaryValue:N0}";
+            };
+        }
+        catch { }
+    }
+}
