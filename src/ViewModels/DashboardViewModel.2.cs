@@ -11,7 +11,6 @@ using SkiaSharp;
 using Prilenia.Data;
 using Prilenia.Data.Enums;
 using Prilenia.Data.Models;
-using Prilenia.UI.Models;
 using Prilenia.UI.Services;
  
 namespace Prilenia.UI.ViewModels
@@ -55,7 +54,7 @@ namespace Prilenia.UI.ViewModels
             if (start is not null)   spendQuery = spendQuery.Where(t => t.TransactionDate >= start && t.TransactionDate < end);
 
             var txs = await spendQuery.ToListAsync();
-            var rows = txs.SelectMany(ResolveSpendingRows).ToList();
+            var rows = txs.SelectMany(Leaves).ToList();
             if (rows.Count == 0) { HasSpendingData = false; return; }
 
             var grouped = rows

@@ -10,35 +10,6 @@ namespace Prilenia.UI.ViewModels;
 
 public partial class DashboardViewModel : ObservableObject
 {
-    [ObservableProperty] private string _netWorth;
-    [ObservableProperty] private string _netWorthColor;
-    [ObservableProperty] private string _totalAssets;
-    [ObservableProperty] private string _totalDebt;
-    [ObservableProperty] private string _monthSpending;
-    [ObservableProperty] private string _monthIncome;
-    [ObservableProperty] private string _monthNet;
-    [ObservableProperty] private string _monthNetColor;
-    [ObservableProperty] private bool _isLoading;
-    [ObservableProperty] private string _loadError;
-    [ObservableProperty] private string _highestAprName;
-    [ObservableProperty] private string _highestAprValue;
-    [ObservableProperty] private string _estimatedMonthlyInterest;
-    [ObservableProperty] private string _currentMonthLabel;
-    [ObservableProperty] private bool _hasSpendingData;
-    [ObservableProperty] private bool _hasTrendData;
-    [ObservableProperty] private string _selectedPeriodLabel;
-    [ObservableProperty] private bool _isAllTime;
-    [ObservableProperty] private bool _canGoNext;
-    [ObservableProperty] private string _spendingCardLabel;
-    [ObservableProperty] private string _incomeCardLabel;
-    [ObservableProperty] private string _budgetLabel;
-    [ObservableProperty] private string _budgetMonthLabel;
-    [ObservableProperty] private string _budgetSpent;
-    [ObservableProperty] private string _budgetTotal;
-    [ObservableProperty] private double _budgetProgressPct;
-    [ObservableProperty] private string _budgetProgressColor;
-    [ObservableProperty] private bool _hasBudget;
-
     /// <summary>Items worth a manual look: uncategorized or review-flagged transactions, upcoming bills and budget overruns.</summary>
     private async Task LoadAttentionAsync()
     {

@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Prilenia.UI.Services;
-using Prilenia.Core.Interfaces;
-using Prilenia.Core.Models;
+using Prilenia.Data.Enums;
 using Prilenia.Data.Models;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -19,13 +18,11 @@ namespace Prilenia.UI.ViewModels;
 
 public partial class DashboardViewModel : ObservableObject
 {
-    private decimal _budgetOverAmount;
-
     /// <summary>
     /// Any failure hides the card rather than showing partial values, because the catch sets
     /// HasBudget to false.
     /// </summary>
-    private async Task LoadBudgetCardAsync()
+    private async Task LoadBudgetProgressAsync()
     {
         // Reset first so an early return or an exception never leaves the previous month's overage
         // behind.
@@ -105,7 +102,7 @@ public partial class DashboardViewModel : ObservableObject
     }
 
     // ── Chart builder ─────────────────────────────────────────────────────────
-    private async Task LoadDailySpendingAsync()
+    private async Task LoadAllTimeTrendAsync()
     {
         // Build data for the last 12 months as monthly bar chart
         var now = DateTime.Now;

@@ -21,7 +21,7 @@ public partial class DashboardViewModel : ObservableObject
     /// month is the current one. With no month selected it clears the pace text and shows the
     /// all-time trend.
     /// </summary>
-    private async Task LoadCumulativeChartAsync()
+    private async Task LoadDailySpendAsync()
     {
         if (_selectedMonth is null) { PaceDisplay = ""; await LoadAllTimeTrendAsync(); return; }
 
@@ -33,7 +33,7 @@ public partial class DashboardViewModel : ObservableObject
         // last-day rows stamped exactly at midnight are included.
         var today   = isThisMonth ? now.Date : first.AddMonths(1).AddDays(-1);
 
-        int? scope = Scope;
+        int? scope = (int?)Scope;
 
         var baseQuery = TransactionAggregations.SpendingOnly(_db.Transactions);
         if (scope.HasValue)

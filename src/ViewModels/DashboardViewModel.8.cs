@@ -1,12 +1,13 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.EntityFrameworkCore;
+using Prilenia.Data.Enums;
 using Prilenia.Data.Models;
 
 namespace Prilenia.UI.ViewModels;
 
 public partial class DashboardViewModel : ObservableObject
 {
-    private async Task LoadRecentAsync()
+    private async Task LoadRecentTransactionsAsync()
     {
         // RecentTrans is "the latest 10", not "filtered by period" — it should always
         // show the most recent activity, computed off the full 365-day window.
@@ -18,7 +19,7 @@ public partial class DashboardViewModel : ObservableObject
 
         // Owner filtering reaches through Account; the Include above does not affect this
         // server-side join, and a null Scope shows every owner.
-        if (Scope is int s) q = q.Where(t => t.Account!.OwnerType == s);
+        if (Scope is OwnerType s) q = q.Where(t => t.Account!.OwnerType == s);
 
         // Sorting before Take keeps the ten newest rather than any ten; fewer than ten rows in the
         // window just yields a shorter list.

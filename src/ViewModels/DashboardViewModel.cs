@@ -15,6 +15,7 @@ public partial class DashboardViewModel : ObservableObject
 {
     private readonly AppDbContext _db;
     private readonly RecurringDetectionService _recurring;
+    private readonly IServiceProvider _services;
 
     // ── Headline properties ──
 
@@ -57,6 +58,11 @@ public partial class DashboardViewModel : ObservableObject
     [ObservableProperty] private string _debtRemainingDisplay = "";
     [ObservableProperty] private double _debtProgressPct;
     [ObservableProperty] private bool _hasDebtProgress;
+    [ObservableProperty] private string _debtGoalName = "";
+    [ObservableProperty] private string _debtGoalLabel = "";
+    [ObservableProperty] private double _debtGoalPct;
+    [ObservableProperty] private string _debtGoalColor = "#4361ee";
+    [ObservableProperty] private double _debtGoalProgress;
 
     // Cash on Hand (checking balance)
     [ObservableProperty] private string _cashOnHand = "$0";
@@ -110,9 +116,10 @@ public partial class DashboardViewModel : ObservableObject
     // Insight cards
     public ObservableCollection<InsightCard> Insights { get; } = new();
 
-    public DashboardViewModel(AppDbContext db, RecurringDetectionService recurring)
+    public DashboardViewModel(AppDbContext db, RecurringDetectionService recurring, IServiceProvider services)
     {
         _db = db;
+        _services = services;
         _recurring = recurring;
 
         var thisMonth = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
@@ -240,6 +247,7 @@ public partial class DashboardViewModel : ObservableObject
             await LoadMonthSummaryAsync();
             await LoadTopSpendingAndChartAsync();
             await LoadDailySpendAsync();
+            await BuildMonthlyTrendAsync();
             await LoadBudgetProgressAsync();
             await LoadDebtProgressAsync();
             await LoadAttentionAsync();
@@ -314,7 +322,7 @@ public partial class DashboardViewModel : ObservableObject
         var rows = (await q
             .Where(t => t.TransactionDate >= lastStart && t.TransactionDate < thisEnd)
             .ToListAsync())
-            .SelectMany(t => t.CategoryAllocations())
+            .SelectMany(CatRows)
             .ToList();
 
         // Sums are taken on signed allocations and then made positive, so refunds within a

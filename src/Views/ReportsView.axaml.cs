@@ -10,7 +10,5 @@ namespace Prilenia.UI.Views
             // Loads this view's declared layout; controls from it exist only after this call.
             InitializeComponent();
         }
-
-            public void InitializeComponent(bool loadXaml = true) {if (loadXaml)AvaloniaXamlLoader.Load(this);}
     }
 }

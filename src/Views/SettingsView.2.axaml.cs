@@ -53,9 +53,4 @@ public partial class SettingsView : UserControl
 
         return swatch;
     });
-
-    public SettingsView()
-    {
-        InitializeComponent();
-    }
 }

@@ -9,15 +9,4 @@ public partial class SettingsView : UserControl
     {
         InitializeComponent(true);
     }
-
-    /// <summary>
-    /// Passing false skips loading the XAML layout, leaving the control empty.
-    /// </summary>
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-    }
 }

@@ -1,0 +1,11 @@
+namespace Prilenia.UI.Services;
+
+public class LicenseInfo
+{
+    public bool CanUpdate { get; set; }
+}
+
+public static class LicenseDialogLauncher
+{
+    public static Task ShowAsync() => Task.CompletedTask; // SKELETON
+}
