@@ -1,7 +1,13 @@
+using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
+using Microsoft.EntityFrameworkCore;
 using Prilenia.Data;
+using Prilenia.Data.Enums;
+using Prilenia.Data.Models;
 
 namespace Prilenia.UI.ViewModels;
+
+public record NetWorthAssetItem(string Name, string TypeLabel, string ValueDisplay);
 
 public partial class NetWorthViewModel(AppDbContext db) : ObservableObject
 {
@@ -11,5 +17,59 @@ public partial class NetWorthViewModel(AppDbContext db) : ObservableObject
     public Action<object>? ShowOverlay { get; set; }
     public Action? HideOverlay { get; set; }
 
-    public Task LoadAsync() => Task.CompletedTask; // SKELETON
+    public ObservableCollection<AccountSummaryItem> Accounts { get; } = new();
+    public ObservableCollection<NetWorthAssetItem> Assets { get; } = new();
+
+    [ObservableProperty] private string _totalAssets   = "$0";
+    [ObservableProperty] private string _totalDebt     = "$0";
+    [ObservableProperty] private string _netWorth      = "$0";
+    [ObservableProperty] private string _netWorthColor = "#1A7A3C";
+
+    public async Task LoadAsync()
+    {
+        var scope = MainWindowViewModel.CurrentScopeFilter;
+        // No tracking: the context is shared with other pages, whose tracked rows could be stale.
+        var accounts = await db.Accounts.AsNoTracking().Where(a => a.IsActive)
+            .Where(a => scope == null || a.OwnerType == scope)
+            .OrderBy(a => a.AccountType).ThenBy(a => a.Name).ToListAsync();
+        // Assets carry no owner type, so they count only in the All scope, as in the top bar.
+        var assets = scope == null
+            ? await db.Assets.AsNoTracking().Where(a => a.IsActive).OrderBy(a => a.Name).ToListAsync()
+            : new List<Asset>();
+
+        decimal assetTotal = 0, debt = 0;
+        Accounts.Clear();
+        foreach (var a in accounts)
+        {
+            Accounts.Add(new AccountSummaryItem
+            {
+                Name = a.Name,
+                Institution = a.InstitutionName ?? "",
+                Balance = a.Balance,
+                BalanceDisplay = $"{(a.Balance < 0 ? "-" : "")}${Math.Abs(a.Balance):N2}",
+                IsDebt = a.Balance < 0,
+                TypeLabel = string.Concat(a.AccountType.ToString().Select((c, i) => i > 0 && char.IsUpper(c) ? " " + c : c.ToString())),
+                OwnerLabel = a.OwnerType == OwnerType.Business ? "Business" : "Personal",
+            });
+            if (a.Balance >= 0) assetTotal += a.Balance; else debt -= a.Balance;
+        }
+
+        Assets.Clear();
+        foreach (var a in assets)
+        {
+            // Crypto is quantity × live price when both are known, else its stored value.
+            var value = a.AssetType == AssetType.Cryptocurrency && a.CryptoQty != null && a.LivePrice != null
+                ? a.CryptoQty.Value * a.LivePrice.Value
+                : a.CurrentValue;
+            Assets.Add(new NetWorthAssetItem(a.Name, a.AssetType == AssetType.Cryptocurrency ? "Crypto" : "Other",
+                $"{(value < 0 ? "-" : "")}${Math.Abs(value):N2}"));
+            assetTotal += value;
+        }
+
+        TotalAssets = $"${assetTotal:N0}";
+        TotalDebt = $"${debt:N0}";
+        var net = assetTotal - debt;
+        NetWorth = $"{(net < 0 ? "-" : "")}${Math.Abs(net):N0}";
+        NetWorthColor = net < 0 ? "#C0392B" : "#1A7A3C";
+    }
 }

@@ -1,4 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Prilenia.UI.Services;
 
 namespace Prilenia.UI.ViewModels;
 
@@ -6,5 +8,59 @@ public partial class SettingsViewModel : ObservableObject
 {
     public static event Action? AppModeChanged;
 
-    [ObservableProperty] private string _activeSection = "General"; // SKELETON
+    // ── Sections ──
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsGeneralSection), nameof(IsHelpSection))]
+    private string _activeSection = "General";
+
+    public bool IsGeneralSection => ActiveSection == "General";
+    public bool IsHelpSection    => ActiveSection == "Help";
+
+    [RelayCommand] private void ShowSection(string section) => ActiveSection = section;
+
+    // ── General ──
+    // "Personal" or "PersonalAndBusiness", as the sidebar status line reads it.
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(AppModeIndex))]
+    private string _appMode;
+
+    [ObservableProperty] private bool _isAiEnabled;
+
+    /// <summary>The mode list's selection: 0 Personal, 1 Personal and Business.</summary>
+    public int AppModeIndex
+    {
+        get => AppMode == "Personal" ? 0 : 1;
+        set => AppMode = value == 0 ? "Personal" : "PersonalAndBusiness";
+    }
+
+    // ── Help ──
+    /// <summary>Where CSV files are picked up: the WatchFolder setting, else Import in the settings folder.</summary>
+    public string ImportFolder { get; }
+
+    public SettingsViewModel()
+    {
+        var s = UserSettingsService.Load();
+        // Backing fields, so loading saves nothing and raises no event.
+        _appMode     = s.AppMode;
+        _isAiEnabled = s.IsAiEnabled;
+        ImportFolder = string.IsNullOrEmpty(s.WatchFolder)
+            ? Path.Combine(Path.GetDirectoryName(UserSettingsService.SettingsPath)!, "Import")
+            : s.WatchFolder;
+    }
+
+    partial void OnAppModeChanged(string value)
+    {
+        var s = UserSettingsService.Load();
+        s.AppMode = value;
+        UserSettingsService.Save(s);
+        AppModeChanged?.Invoke();
+    }
+
+    partial void OnIsAiEnabledChanged(bool value)
+    {
+        var s = UserSettingsService.Load();
+        s.IsAiEnabled = value;
+        UserSettingsService.Save(s);
+        MainWindowViewModel.NotifyAiEnabledChanged();
+    }
 }
