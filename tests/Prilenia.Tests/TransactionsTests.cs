@@ -46,7 +46,7 @@ public class TransactionsTests
     [Fact]
     public async Task Dialog_saves_the_transaction_with_its_splits_and_reloads_the_list()
     {
-        using var services = TestSupport.NewServices();
+        var services = TestSupport.NewServices();
         Seed(services);
         var hidden = false;
         var (vm, dialog) = await OpenDialog(services, () => hidden = true);
@@ -81,7 +81,7 @@ public class TransactionsTests
     [Fact]
     public async Task Dialog_refuses_a_missing_description_a_zero_amount_and_splits_that_do_not_add_up()
     {
-        using var services = TestSupport.NewServices();
+        var services = TestSupport.NewServices();
         Seed(services);
         var hidden = false;
         var (_, dialog) = await OpenDialog(services, () => hidden = true);
@@ -114,7 +114,7 @@ public class TransactionsTests
     [AvaloniaFact]
     public void Filters_and_scope_choose_the_rows_newest_first()
     {
-        using var services = TestSupport.NewServices();
+        var services = TestSupport.NewServices();
         Seed(services);
         var main = services.GetRequiredService<MainWindowViewModel>();
         var vm = services.GetRequiredService<TransactionsViewModel>();
@@ -137,7 +137,7 @@ public class TransactionsTests
     [Fact]
     public async Task Approve_clears_review_on_the_newest_review_row_only()
     {
-        using var services = TestSupport.NewServices();
+        var services = TestSupport.NewServices();
         Seed(services);
         var vm = services.GetRequiredService<TransactionsViewModel>();
 
@@ -151,7 +151,7 @@ public class TransactionsTests
     [AvaloniaFact]
     public async Task Category_box_jumps_to_the_next_category_starting_with_the_typed_letter()
     {
-        using var services = TestSupport.NewServices();
+        var services = TestSupport.NewServices();
         var dialog = new TransactionDialogViewModel(
             services.GetRequiredService<IDbContextFactory<AppDbContext>>(), () => { }, () => Task.CompletedTask);
         await dialog.LoadAsync();
