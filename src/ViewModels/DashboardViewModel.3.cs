@@ -22,9 +22,10 @@ public partial class DashboardViewModel : ObservableObject
         /* Transactions with no category */
         try
         {
-            // This counts uncategorized rows across all transactions, not just the selected month.
-            // A failed query only drops this row.
-            var flagged = await _db.Transactions.CountAsync(t => t.CategoryId == null);
+            // This counts uncategorized rows across all transactions, not just the selected month;
+            // a split transaction has its categories on its splits. A failed query only drops
+            // this row.
+            var flagged = await _db.Transactions.CountAsync(t => t.CategoryId == null && !t.Splits.Any());
             if (flagged > 0) AttentionItems.Add(new AttentionItem("\uE7BA", $"{flagged} transaction{(flagged == 1 ? "" : "s")} need a category", "use Show uncategorized on the Transactions page to see them all", "transactions"));
         }
         catch { /* non-critical */ }

@@ -53,10 +53,10 @@ public partial class DashboardViewModel : ObservableObject
         double running = 0;
         for (var d = first.Date; d <= today; d = d.AddDays(1))
         {
-            // Amounts are summed as absolute values, so rows with either sign add to the total.
+            // Amounts are negated, so money out adds to the total and a refund takes from it.
             // The running sum makes each point cumulative: daily spends of 10, 0 and 5 plot as 10,
             // 10 and 15.
-            running += (double)monthRows.Where(t => t.TransactionDate.Date == d).Sum(t => Math.Abs(t.Amount));
+            running += (double)monthRows.Where(t => t.TransactionDate.Date == d).Sum(t => -t.Amount);
             dailyTotals.Add(running);
             dayLabels.Add(d.Day % 5 == 0 || d.Day == 1 ? d.Day.ToString() : "");
         }
@@ -95,7 +95,7 @@ public partial class DashboardViewModel : ObservableObject
                 // nothing on its later days, so it stays flat there.
                 for (int d = 1; d <= daysInMonth; d++)
                 {
-                    running2 += (double)mg.Where(t => t.TransactionDate.Day == d).Sum(t => Math.Abs(t.Amount));
+                    running2 += (double)mg.Where(t => t.TransactionDate.Day == d).Sum(t => -t.Amount);
                     cumSums[d - 1] += running2;
                 }
             }

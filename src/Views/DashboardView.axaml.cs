@@ -4,6 +4,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Input;
@@ -15,6 +16,15 @@ using Avalonia.Styling;
 
 public partial class DashboardView : UserControl
 {
+    public DashboardView()
+    {
+        InitializeComponent();
+        AttentionList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildInsightItem());
+        // The panel inherits the ItemsControl's data context, the DashboardViewModel, which holds
+        // InsightColumns.
+        InsightsList.ItemsPanel = new FuncTemplate<Panel?>(BuildInsightPanel);
+    }
+
     /// <summary>
     /// Builds one insight row whose bindings (OpenCommand, Icon, Text, Detail) resolve against the
     /// row's own data context, so one builder serves every item.
