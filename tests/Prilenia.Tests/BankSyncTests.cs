@@ -63,7 +63,7 @@ public class BankSyncTests
     public async Task Sync_adds_accounts_and_new_transactions_and_names_a_failing_connection()
     {
         using var bank = new Bank { Json = Feed(500) };
-        using var sp = TestSupport.NewServices();
+        var sp = TestSupport.NewServices();
         var db = sp.GetRequiredService<AppDbContext>();
         // An account already known by its external id is updated, not duplicated.
         db.Accounts.Add(new Account { Name = "Old name", ExternalId = "acc-1", Balance = 1 });
@@ -121,7 +121,7 @@ public class BankSyncTests
     [Fact]
     public async Task Dropped_csv_files_import_into_the_named_account_or_report_why_not()
     {
-        using var sp = TestSupport.NewServices();
+        var sp = TestSupport.NewServices();
         var db = sp.GetRequiredService<AppDbContext>();
         var account = new Account { Name = "Checking", Balance = 100 };
         db.Accounts.Add(account);
@@ -185,7 +185,7 @@ public class BankSyncTests
     [Fact]
     public async Task An_envelope_over_budget_alerts_once_a_month()
     {
-        using var sp = TestSupport.NewServices();
+        var sp = TestSupport.NewServices();
         var db = sp.GetRequiredService<AppDbContext>();
         var now = DateTime.Now;
         var month = new DateTime(now.Year, now.Month, 1);
@@ -222,7 +222,7 @@ public class BankSyncTests
     [AvaloniaFact]
     public async Task Bank_page_adds_connections_and_imports_a_chosen_csv()
     {
-        using var sp = TestSupport.NewServices();
+        var sp = TestSupport.NewServices();
         var db = sp.GetRequiredService<AppDbContext>();
         db.Accounts.Add(new Account { Name = "Wallet" });
         await db.SaveChangesAsync();

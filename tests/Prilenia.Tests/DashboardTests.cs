@@ -58,7 +58,7 @@ public class DashboardTests
     [AvaloniaFact]
     public async Task Dashboard_figures_for_this_month_last_month_and_all_time()
     {
-        using var sp = Seeded();
+        var sp = Seeded();
         var vm = await Loaded(sp);
 
         Assert.Equal(("$9,000", "$10,500", "$1,500"), (vm.NetWorth, vm.TotalAssets, vm.TotalDebt));
@@ -101,7 +101,7 @@ public class DashboardTests
     [AvaloniaFact]
     public async Task Business_scope_shows_only_business_accounts_and_rows()
     {
-        using var sp = Seeded();
+        var sp = Seeded();
         var main = sp.GetRequiredService<MainWindowViewModel>();
         main.SetScopeCommand.Execute("business");
         try
@@ -115,12 +115,10 @@ public class DashboardTests
         finally { main.SetScopeCommand.Execute("all"); }
     }
 
-    // Needs RecurringDetectionService and GoalsService (gaps.md §5), written on other branches:
-    // the lead removes Skip after merging them.
-    [AvaloniaFact(Skip = "Until RecurringDetectionService and GoalsService are merged")]
+    [AvaloniaFact]
     public async Task Bill_due_soon_and_debt_goal_cards()
     {
-        using var sp = TestSupport.NewServices();
+        var sp = TestSupport.NewServices();
         var db = sp.GetRequiredService<AppDbContext>();
         Account chk = Acct("Checking", AccountType.Checking, 2000), card = Acct("Card", AccountType.CreditCard, -1500, rate: 0.2m);
         // Every 30 days, last 25 days ago: the next one is due in 5 days.
@@ -142,7 +140,7 @@ public class DashboardTests
     [AvaloniaFact]
     public async Task View_builds_attention_rows_and_insight_columns()
     {
-        using var sp = Seeded();
+        var sp = Seeded();
         var vm = await Loaded(sp);
         var view = new DashboardView();
         var window = new Window { Content = view, DataContext = vm, Width = 1200, Height = 900 };

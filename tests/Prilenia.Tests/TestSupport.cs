@@ -26,6 +26,9 @@ public static class TestSupport
     {
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
+        // The update check and licence activation never reach the vendor from a test.
+        Environment.SetEnvironmentVariable("PRILENIA_UPDATE_FEED", "http://127.0.0.1:9/updates/latest.json");
+        Environment.SetEnvironmentVariable("PRILENIA_LICENSE_SERVER", "http://127.0.0.1:9/license");
     }
 
     public static AppBuilder BuildAvaloniaApp() =>
