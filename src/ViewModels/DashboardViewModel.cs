@@ -129,6 +129,8 @@ public partial class DashboardViewModel : ObservableObject
         SpendingCardLabel = "SPENDING - " + thisMonth.ToString("MMM yyyy").ToUpper();
         IncomeCardLabel = "INCOME - " + thisMonth.ToString("MMM yyyy").ToUpper();
         CanGoNext = false;
+        // A chart measures before its data loads, and LiveCharts needs one axis each way for that.
+        foreach (var axes in new[] { DailyXAxes, DailyYAxes, MonthlyXAxes, MonthlyYAxes }) axes.Add(new Axis());
 
         // Fire-and-forget; LoadAsync catches its own exceptions into LoadError, so the discarded
         // task does not surface failures.
@@ -259,7 +261,7 @@ public partial class DashboardViewModel : ObservableObject
             // context — short-circuit to the recovery message instead of this VM's own.
             if (DatabaseHealthService.IsCorruptionException(ex))
             {
-                DatabaseHealthService.MarkCorrupted(ex.Message);
+                if (!DatabaseHealthService.IsCorrupted) DatabaseHealthService.MarkCorrupted(ex.Message);
                 LoadError = DatabaseHealthService.RecoveryMessage;
             }
             else

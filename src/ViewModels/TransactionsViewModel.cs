@@ -49,7 +49,7 @@ public partial class TransactionsViewModel : ObservableObject
             .AsQueryable();
         if (MainWindowViewModel.CurrentScopeFilter is OwnerType s) q = q.Where(t => t.Account.OwnerType == s);
         if (ShowOnlyNeedsReview)   q = q.Where(t => t.NeedsReview);
-        if (ShowOnlyUncategorized) q = q.Where(t => t.CategoryId == null);
+        if (ShowOnlyUncategorized) q = q.Where(t => t.CategoryId == null && !t.Splits.Any());
 
         var list = await q.OrderByDescending(t => t.TransactionDate).ThenByDescending(t => t.Id).ToListAsync();
         if (version != _loadVersion) return;

@@ -22,7 +22,7 @@ public class DashboardTests
         new() { Account = a, TransactionDate = date, Amount = amount, CategoryId = cat, MerchantName = merchant, Description = merchant ?? "Row" };
 
     /// <summary>Both owners' accounts, crypto, this month's and last month's rows and an overspent personal budget.</summary>
-    static ServiceProvider Seeded()
+    static IServiceProvider Seeded()
     {
         var sp = TestSupport.NewServices();
         var db = sp.GetRequiredService<AppDbContext>();

@@ -18,19 +18,10 @@ namespace Prilenia.Tests;
 
 public class PaletteTests
 {
-    // Every main window checks for updates 2 s after it is made: keep that check, and the licence
-    // server, on this machine in every test.
-    [ModuleInitializer]
-    internal static void StayLocal()
-    {
-        foreach (var name in new[] { "PRILENIA_UPDATE_FEED", "PRILENIA_LICENSE_SERVER" })
-            Environment.SetEnvironmentVariable(name, Environment.GetEnvironmentVariable(name) ?? "http://127.0.0.1:9/");
-    }
-
     [AvaloniaFact]
     public void Palette_lists_pages_actions_and_active_accounts_filters_and_runs()
     {
-        using var services = TestSupport.NewServices();
+        var services = TestSupport.NewServices();
         var db = services.GetRequiredService<AppDbContext>();
         db.Accounts.AddRange(new Account { Name = "Everyday Checking" }, new Account { Name = "Old Savings", IsActive = false });
         db.SaveChanges();
@@ -73,7 +64,7 @@ public class PaletteTests
     [AvaloniaFact]
     public void Help_toggles_closes_and_opens_the_full_guide()
     {
-        using var services = TestSupport.NewServices();
+        var services = TestSupport.NewServices();
         var main = services.GetRequiredService<MainWindowViewModel>();
         var window = new MainWindow { DataContext = main };
         window.Show();
@@ -146,7 +137,7 @@ public class PaletteTests
         var saved = Environment.GetEnvironmentVariable("PRILENIA_UPDATE_FEED");
         Environment.SetEnvironmentVariable("PRILENIA_UPDATE_FEED", url + "latest.json");
         Program.LicenseInfo = null;
-        using var services = TestSupport.NewServices();
+        var services = TestSupport.NewServices();
         MainWindowViewModel Check()
         {
             var before = served;

@@ -6,9 +6,9 @@ using Prilenia.Services;
 
 namespace Prilenia.Tests;
 
-public class RulesTests : IDisposable
+public class RulesTests
 {
-    private readonly ServiceProvider _services = TestSupport.NewServices();
+    private readonly IServiceProvider _services = TestSupport.NewServices();
     private readonly AppDbContext _db;
     private readonly Account _acct = new() { Name = "Checking" };
 
@@ -17,8 +17,6 @@ public class RulesTests : IDisposable
         _db = _services.GetRequiredService<AppDbContext>();
         _db.Accounts.Add(_acct);
     }
-
-    public void Dispose() => _services.Dispose();
 
     private Transaction Tx(string desc, decimal amount, int? cat = null, string? merchant = null, int daysAgo = 1)
     {

@@ -99,7 +99,7 @@ public class SettingsPageTests
         // The dashboard's own failed load marks it again, with the bare SQLite message.
         var main = services.GetRequiredService<MainWindowViewModel>();
         Assert.True(main.IsDatabaseCorrupted);
-        Assert.NotEmpty(main.DatabaseRecoveryMessage);
+        Assert.Contains(file, main.DatabaseRecoveryMessage);
         Assert.Empty(Backups(file));
         main.OpenSettingsForRecoveryCommand.Execute(null);
         Assert.IsType<SettingsViewModel>(main.CurrentView);

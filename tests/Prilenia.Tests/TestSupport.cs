@@ -50,7 +50,7 @@ public static class TestSupport
     }
 
     /// <summary>The program's own container on a new database, with its schema created.</summary>
-    public static ServiceProvider NewServices()
+    public static IServiceProvider NewServices()
     {
         var settings = NewSettings();
         var services = App.BuildServices(settings);
