@@ -48,7 +48,7 @@ public partial class NetWorthViewModel(AppDbContext db) : ObservableObject
                 Balance = a.Balance,
                 BalanceDisplay = $"{(a.Balance < 0 ? "-" : "")}${Math.Abs(a.Balance):N2}",
                 IsDebt = a.Balance < 0,
-                TypeLabel = string.Concat(a.AccountType.ToString().Select((c, i) => i > 0 && char.IsUpper(c) ? " " + c : c.ToString())),
+                TypeLabel = DashboardViewModel.FormatType(a.AccountType.ToString()),
                 OwnerLabel = a.OwnerType == OwnerType.Business ? "Business" : "Personal",
             });
             if (a.Balance >= 0) assetTotal += a.Balance; else debt -= a.Balance;
