@@ -39,7 +39,11 @@ public partial class App : Application
         }
 
         var services = new ServiceCollection();
-        services.AddDbContext<AppDbContext>(Configure, ServiceLifetime.Scoped, ServiceLifetime.Singleton);
+        // Page view models resolved from the root share its one context. Npgsql's calls are truly
+        // asynchronous, so two pages loading at once (the start makes two dashboards) would use that
+        // context concurrently: on PostgreSQL each resolve gets a context of its own.
+        services.AddDbContext<AppDbContext>(Configure,
+            network ? ServiceLifetime.Transient : ServiceLifetime.Scoped, ServiceLifetime.Singleton);
         services.AddDbContextFactory<AppDbContext>(Configure);
         services.AddTransient(_ => UserSettingsService.Load());
         services.AddSingleton<HttpClient>();

@@ -141,13 +141,13 @@ public class SettingsPageTests
         Assert.Single(Backups(file), b => File.ReadAllText(b) == "old");
     }
 
-    [Fact]
-    public void Network_mode_round_trips_a_transaction_on_PostgreSQL()
+    [AvaloniaFact]
+    public async Task Network_mode_round_trips_a_transaction_on_PostgreSQL_and_starts_on_it()
     {
         var pg = Environment.GetEnvironmentVariable("PRILENIA_TEST_PG");
         if (string.IsNullOrEmpty(pg)) return;
         var settings = new UserSettings { DatabaseMode = DatabaseMode.Network, NetworkConnection = pg };
-        using var services = App.BuildServices(settings);
+        var services = App.BuildServices(settings);
         var factory = services.GetRequiredService<IDbContextFactory<AppDbContext>>();
         using (var db = factory.CreateDbContext()) db.Database.EnsureDeleted();
         App.InitializeDatabase(services, settings);
@@ -168,6 +168,12 @@ public class SettingsPageTests
             Assert.Equal(date, t.TransactionDate);
             Assert.Equal(-12.34m, t.Amount);
         }
+
+        // The start makes two dashboards at once; neither may trip over the other's queries.
+        var dashboard = (DashboardViewModel)services.GetRequiredService<MainWindowViewModel>().CurrentView;
+        for (var i = 0; i < 100 && dashboard.IsLoading; i++) await Task.Delay(50);
+        Assert.Equal("", dashboard.LoadError);
+        Assert.Single(dashboard.Accounts);
     }
 
     [AvaloniaFact]
