@@ -100,6 +100,6 @@ public partial class DashboardViewModel : ObservableObject
     /// A space is inserted before each capital letter after the first, so "AprTarget" becomes "Apr
     /// Target".
     /// </summary>
-    internal static string FormatType(string t) =>
+    private static string FormatType(string t) =>
         string.Concat(t.Select((c, i) => i > 0 && char.IsUpper(c) ? " " + c : c.ToString()));
 }

@@ -73,16 +73,7 @@ public partial class DashboardViewModel : ObservableObject
         Accounts.Clear();
         foreach (var a in all)
         {
-            Accounts.Add(new AccountSummaryItem
-            {
-                Name = a.Name,
-                Institution = a.InstitutionName ?? "",
-                Balance = a.Balance,
-                BalanceDisplay = $"{(a.Balance < 0 ? "-" : "")}${Math.Abs(a.Balance):N2}",
-                IsDebt = a.Balance < 0,
-                TypeLabel = FormatType(a.AccountType.ToString()),
-                OwnerLabel = a.OwnerType == OwnerType.Business ? "Business" : "Personal",
-            });
+            Accounts.Add(SummaryItem(a));
 
             if (a.Balance >= 0) assets2 += a.Balance;
             else
@@ -129,4 +120,16 @@ public partial class DashboardViewModel : ObservableObject
 
         CashAfterBills = "";
     }
+
+    /// <summary>One row of an accounts list, as the dashboard and the Net Worth page show it.</summary>
+    internal static AccountSummaryItem SummaryItem(Account a) => new()
+    {
+        Name = a.Name,
+        Institution = a.InstitutionName ?? "",
+        Balance = a.Balance,
+        BalanceDisplay = $"{(a.Balance < 0 ? "-" : "")}${Math.Abs(a.Balance):N2}",
+        IsDebt = a.Balance < 0,
+        TypeLabel = FormatType(a.AccountType.ToString()),
+        OwnerLabel = a.OwnerType == OwnerType.Business ? "Business" : "Personal",
+    };
 }

@@ -41,16 +41,7 @@ public partial class NetWorthViewModel(AppDbContext db) : ObservableObject
         Accounts.Clear();
         foreach (var a in accounts)
         {
-            Accounts.Add(new AccountSummaryItem
-            {
-                Name = a.Name,
-                Institution = a.InstitutionName ?? "",
-                Balance = a.Balance,
-                BalanceDisplay = $"{(a.Balance < 0 ? "-" : "")}${Math.Abs(a.Balance):N2}",
-                IsDebt = a.Balance < 0,
-                TypeLabel = DashboardViewModel.FormatType(a.AccountType.ToString()),
-                OwnerLabel = a.OwnerType == OwnerType.Business ? "Business" : "Personal",
-            });
+            Accounts.Add(DashboardViewModel.SummaryItem(a));
             if (a.Balance >= 0) assetTotal += a.Balance; else debt -= a.Balance;
         }
 
