@@ -16,9 +16,9 @@ public partial class HelpView : UserControl
             if (e.Key == Key.Escape && DataContext is HelpViewModel vm)
             { vm.CloseCommand.Execute(null); e.Handled = true; }
         }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
-        // Grabs focus on attach so key events route here without a click; requires Focusable, set
-        // below.
-        AttachedToVisualTree += (_, _) => Focus();
+        // Grabs focus once the overlay shows the panel, so key events route here without a click;
+        // on attach it may not be showing yet. Requires Focusable, set below.
+        AttachedToVisualTree += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() => Focus());
         Focusable = true;
     }
 }

@@ -69,8 +69,14 @@ public class PaletteTests
         var window = new MainWindow { DataContext = main };
         window.Show();
 
+        // Esc closes help after any earlier use, here a page and the palette.
+        window.KeyPressQwerty(PhysicalKey.Digit3, RawInputModifiers.Control);
+        window.KeyPressQwerty(PhysicalKey.K, RawInputModifiers.Control);
+        window.KeyTextInput("tra");
+        window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
         window.KeyPressQwerty(PhysicalKey.F1, RawInputModifiers.None);
         Assert.IsType<HelpViewModel>(main.OverlayContent);
+        Dispatcher.UIThread.RunJobs();
         window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
         Assert.False(main.IsOverlayVisible);
         window.KeyPressQwerty(PhysicalKey.F1, RawInputModifiers.None);
