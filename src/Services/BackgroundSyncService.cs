@@ -10,6 +10,7 @@ namespace Prilenia.Services;
 /// <summary>
 /// Reads each bank connection's accounts and transactions from its aggregator
 /// (<c>{AccessUrl}/accounts</c>) into the database. Status lines are raised on the caller's context.
+/// The caller applies the rules, then checks the budgets.
 /// </summary>
 public class BackgroundSyncService(AppDbContext db, HttpClient http)
 {
@@ -34,7 +35,6 @@ public class BackgroundSyncService(AppDbContext db, HttpClient http)
                 try { await SyncConnectionAsync(connection); }
                 catch (Exception) { failed.Add(connection.Name); }
             }
-            await new SpendingAlertService(db).CheckAsync();
         }
         catch (Exception) { }
         var status = $"Last sync {DateTime.Now:h:mm tt}";

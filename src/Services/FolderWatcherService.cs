@@ -58,7 +58,6 @@ public class FolderWatcherService(IServiceProvider services)
             {
                 var count = await CsvImporter.ImportAsync(db, path, account, settings.AutoCategorizeOnImport);
                 result = new ImportResult(true, count, fileName, false, $"Imported {count} transactions into {account.Name}.");
-                await new SpendingAlertService(db).CheckAsync();
             }
         }
         catch (Exception ex) { result = new ImportResult(false, 0, fileName, false, ex.Message); }

@@ -736,6 +736,8 @@ namespace Prilenia.UI.ViewModels
                         foreach (var t in flagged) t.NeedsReview = false;
                         await db.SaveChangesAsync();
                     }
+                    // Budgets are checked once the rules have put synced rows in their categories.
+                    await new Prilenia.Services.SpendingAlertService(db).CheckAsync();
                 }
                 catch { }
 

@@ -220,6 +220,48 @@ public class BankSyncTests
         finally { SpendingAlertService.AlertFired -= onAlert; }
     }
     [AvaloniaFact]
+    public async Task Rows_a_rule_categorises_alert_at_once_after_a_sync_and_a_manual_import()
+    {
+        var now = DateTime.Now;
+        using var bank = new Bank { Json = $$"""
+            {"accounts":[{"id":"acc-9","name":"Card","balance":0,
+             "transactions":[{"id":"s1","date":"{{now:yyyy-MM-dd}}","amount":-150,"description":"STARBUCKS 42"}]}]}
+            """ };
+        var sp = TestSupport.NewServices();
+        var db = sp.GetRequiredService<AppDbContext>();
+        var wallet = new Account { Name = "Wallet" };
+        var budget = new Budget { Year = now.Year, Month = now.Month, OwnerType = OwnerType.Personal };
+        db.AddRange(wallet, budget, new BankConnection { Name = "Good", AccessUrl = bank.Url + "good" },
+            new TransactionRule { MatchText = "STARBUCKS", CategoryId = 4 }, new TransactionRule { MatchText = "GROCER", CategoryId = 3 });
+        await db.SaveChangesAsync();
+        // Envelope ids of their own: each envelope alerts once a month in the whole process.
+        db.BudgetEnvelopes.AddRange(
+            new BudgetEnvelope { Id = 901, BudgetId = budget.Id, CategoryId = 4, AllocatedAmount = 200 },  // Dining
+            new BudgetEnvelope { Id = 902, BudgetId = budget.Id, CategoryId = 3, AllocatedAmount = 50 });  // Groceries
+        db.Transactions.Add(new Transaction { AccountId = wallet.Id, TransactionDate = now, Amount = -95, CategoryId = 4, Description = "x" });
+        await db.SaveChangesAsync();
+
+        var alerts = new List<string>();
+        Action<SpendingAlert> onAlert = a => alerts.Add(a.Message);
+        SpendingAlertService.AlertFired += onAlert;
+        try
+        {
+            await sp.GetRequiredService<MainWindowViewModel>().SyncBanksCommand.ExecuteAsync(null);
+            Assert.Equal(["Dining is over budget: $245 of $200"], alerts);
+
+            var page = sp.GetRequiredService<BankConnectionsViewModel>();
+            await page.LoadAsync();
+            var file = Path.Combine(TestSupport.Root, Guid.NewGuid().ToString("N") + ".csv");
+            await File.WriteAllTextAsync(file, $"Date,Description,Amount\n{now:yyyy-MM-dd},CITY GROCER,-60\n");
+            page.PickFileAsync = _ => Task.FromResult<string?>(file);
+            page.ImportAccount = page.Accounts.Single(a => a.Name == "Wallet");
+            await page.ImportCsvCommand.ExecuteAsync(null);
+            Assert.Equal("Groceries is over budget: $60 of $50", alerts.Last());
+        }
+        finally { SpendingAlertService.AlertFired -= onAlert; }
+    }
+
+    [AvaloniaFact]
     public async Task Bank_page_adds_connections_and_imports_a_chosen_csv()
     {
         var sp = TestSupport.NewServices();
