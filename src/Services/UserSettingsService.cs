@@ -15,9 +15,10 @@ namespace Prilenia.UI.Services
     {
         /// <summary>
         /// ApplicationData resolves per OS account, so each user gets a separate settings folder.
+        /// It is created when missing; otherwise it reads as "" and the start folder would be used.
         /// </summary>
         private static readonly string SettingsDir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Prilenia");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Prilenia");
         /// <summary>
         /// IsFirstRun only checks whether this file exists.
         /// </summary>
