@@ -93,7 +93,7 @@ public partial class App : Application
             var file = UserSettingsService.GetConnectionString(settings)["Data Source=".Length..];
             DatabaseHealthService.MarkCorrupted(
                 $"The database file {file} is damaged or is not a database ({ex.Message}). " +
-                "Restore a backup or choose another file in Settings.");
+                "To restore a backup, close the program and copy one from the Backups folder shown in Settings over this file.");
         }
     }
 

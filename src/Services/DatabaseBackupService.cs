@@ -12,6 +12,9 @@ public static class DatabaseBackupService
 {
     private const string StampFormat = "yyyyMMdd-HHmmss-fff";
 
+    /// <summary>Backups in the settings folder.</summary>
+    public static string Folder => Path.Combine(Path.GetDirectoryName(UserSettingsService.SettingsPath)!, "Backups");
+
     /// <summary>Called at start (onExit false) and on exit (onExit true).</summary>
     public static void Run(UserSettings settings, bool onExit)
     {
@@ -19,7 +22,7 @@ public static class DatabaseBackupService
         var file = new SqliteConnectionStringBuilder(UserSettingsService.GetConnectionString(settings)).DataSource;
         if (!File.Exists(file)) return;
 
-        var folder = Path.Combine(Path.GetDirectoryName(UserSettingsService.SettingsPath)!, "Backups");
+        var folder = Folder;
         Directory.CreateDirectory(folder);
         var name = Path.GetFileNameWithoutExtension(file);
         var ext = Path.GetExtension(file);

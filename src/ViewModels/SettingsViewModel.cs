@@ -1,5 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Prilenia.Data.Enums;
+using Prilenia.Services;
 using Prilenia.UI.Services;
 
 namespace Prilenia.UI.ViewModels;
@@ -33,6 +35,11 @@ public partial class SettingsViewModel : ObservableObject
         set => AppMode = value == 0 ? "Personal" : "PersonalAndBusiness";
     }
 
+    // ── Database ──
+    /// <summary>The local database file in use; network mode has no file.</summary>
+    public string DatabaseFile { get; }
+    public string BackupsFolder => DatabaseBackupService.Folder;
+
     // ── Help ──
     /// <summary>Where CSV files are picked up: the WatchFolder setting, else Import in the settings folder.</summary>
     public string ImportFolder { get; }
@@ -46,6 +53,9 @@ public partial class SettingsViewModel : ObservableObject
         ImportFolder = string.IsNullOrEmpty(s.WatchFolder)
             ? Path.Combine(Path.GetDirectoryName(UserSettingsService.SettingsPath)!, "Import")
             : s.WatchFolder;
+        DatabaseFile = s.DatabaseMode == DatabaseMode.Local
+            ? UserSettingsService.GetConnectionString(s)["Data Source=".Length..]
+            : "Network mode: the database is on the PostgreSQL server, not in a file here.";
     }
 
     partial void OnAppModeChanged(string value)

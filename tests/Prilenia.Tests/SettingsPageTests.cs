@@ -102,7 +102,7 @@ public class SettingsPageTests
         Assert.Contains(file, main.DatabaseRecoveryMessage);
         Assert.Empty(Backups(file));
         main.OpenSettingsForRecoveryCommand.Execute(null);
-        Assert.IsType<SettingsViewModel>(main.CurrentView);
+        Assert.Equal(file, Assert.IsType<SettingsViewModel>(main.CurrentView).DatabaseFile);
     }
 
     [Fact]
