@@ -51,7 +51,7 @@ public partial class SettingsViewModel : ObservableObject
         _appMode     = s.AppMode;
         _isAiEnabled = s.IsAiEnabled;
         ImportFolder = string.IsNullOrEmpty(s.WatchFolder)
-            ? Path.Combine(Path.GetDirectoryName(UserSettingsService.SettingsPath)!, "Import")
+            ? FolderWatcherService.DefaultFolder
             : s.WatchFolder;
         DatabaseFile = s.DatabaseMode == DatabaseMode.Local
             ? UserSettingsService.GetConnectionString(s)["Data Source=".Length..]
