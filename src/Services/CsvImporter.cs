@@ -15,8 +15,8 @@ public static class CsvImporter
     /// <summary>
     /// Adds the file's rows to <paramref name="account"/> (an account of <paramref name="db"/>),
     /// skipping rows already present (same date, amount and description), and adds the new amounts
-    /// to its balance, then applies the rules (when asked) and checks the budgets. A file that can't
-    /// be read throws with the reason and saves nothing.
+    /// to its balance, then applies the rules (when asked); the callers then check the budgets. A
+    /// file that can't be read throws with the reason and saves nothing.
     /// </summary>
     public static async Task<int> ImportAsync(AppDbContext db, string path, Account account, bool applyRules)
     {
@@ -69,7 +69,6 @@ public static class CsvImporter
         await db.SaveChangesAsync();
 
         if (applyRules) await new TransactionRulesService(db).ApplyRulesAsync();
-        await new SpendingAlertService(db).CheckAsync();
         return added.Count;
     }
 

@@ -40,10 +40,10 @@ public class FolderWatcherService(IServiceProvider services)
     {
         var fileName = Path.GetFileName(path);
         ImportResult result;
+        using var scope = services.CreateScope();
         try
         {
             await WaitUntilWrittenAsync(path);
-            using var scope = services.CreateScope();
             var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
             var settings = scope.ServiceProvider.GetRequiredService<UserSettings>();
             var accounts = await db.Accounts.Where(a => a.IsActive).ToListAsync();
@@ -62,6 +62,8 @@ public class FolderWatcherService(IServiceProvider services)
         }
         catch (Exception ex) { result = new ImportResult(false, 0, fileName, false, ex.Message); }
         ImportCompleted?.Invoke(result);
+        // The budgets are checked after the notice, so that an over-budget alert is the toast left on screen.
+        if (result.Success) await scope.ServiceProvider.GetRequiredService<SpendingAlertService>().CheckAsync();
     }
 
     /// <summary>The file may still be being written: waits until it opens alone and its size holds.</summary>

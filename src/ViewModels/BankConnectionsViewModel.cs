@@ -69,6 +69,7 @@ public partial class BankConnectionsViewModel(AppDbContext db) : ObservableObjec
         {
             var count = await CsvImporter.ImportAsync(db, path, ImportAccount,
                 UserSettingsService.Load().AutoCategorizeOnImport);
+            await new SpendingAlertService(db).CheckAsync();
             ImportMessage = $"Imported {count} transactions from {file} into {ImportAccount.Name}.";
         }
         catch (Exception ex) { ImportMessage = $"{file}: {ex.Message}"; }

@@ -124,15 +124,24 @@ public class BankSyncTests
         var sp = TestSupport.NewServices();
         var db = sp.GetRequiredService<AppDbContext>();
         var account = new Account { Name = "Checking", Balance = 100 };
-        db.Accounts.Add(account);
+        var now = DateTime.Now;
+        var budget = new Budget { Year = now.Year, Month = now.Month, OwnerType = OwnerType.Personal };
+        db.AddRange(account, budget, new TransactionRule { MatchText = "PHARMA", CategoryId = 10 });
+        await db.SaveChangesAsync();
+        db.BudgetEnvelopes.Add(new BudgetEnvelope { Id = 903, BudgetId = budget.Id, CategoryId = 10, AllocatedAmount = 10 }); // Health
         await db.SaveChangesAsync();
 
         var folder = Path.Combine(TestSupport.Root, Guid.NewGuid().ToString("N"));
         var results = new Dictionary<string, TaskCompletionSource<ImportResult>>();
-        foreach (var f in new[] { "my checking 1.csv", "checking 2.csv", "savings.csv", "checking bad.csv" })
+        foreach (var f in new[] { "my checking 1.csv", "checking 2.csv", "savings.csv", "checking bad.csv", "checking 3.csv" })
             results[f] = new TaskCompletionSource<ImportResult>(TaskCreationOptions.RunContinuationsAsynchronously);
-        Action<ImportResult> onImport = r => results[r.FileName].TrySetResult(r);
+        // Notices and alerts in the order the toast shows them; the last one shown stays.
+        var shown = new List<string>();
+        var alerted = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        Action<ImportResult> onImport = r => { shown.Add(r.FileName); results[r.FileName].TrySetResult(r); };
+        Action<SpendingAlert> onAlert = a => { shown.Add(a.Message); alerted.TrySetResult(); };
         FolderWatcherService.ImportCompleted += onImport;
+        SpendingAlertService.AlertFired += onAlert;
         FolderWatcherService.OverrideWatchFolder = folder;
         try
         {
@@ -174,10 +183,16 @@ public class BankSyncTests
             Assert.False(bad.Success);
             Assert.False(bad.NeedsAccountSelection);
             Assert.Contains("Date", bad.Message);
+
+            // A dropped row that a rule puts past its envelope alerts after the import notice.
+            await Drop("checking 3.csv", $"Date,Description,Amount\n{now:yyyy-MM-dd},PHARMA drops,-12.00\n");
+            await alerted.Task.WaitAsync(TimeSpan.FromSeconds(20));
+            Assert.Equal(["checking 3.csv", "Health is over budget: $12 of $10"], shown.TakeLast(2));
         }
         finally
         {
             FolderWatcherService.ImportCompleted -= onImport;
+            SpendingAlertService.AlertFired -= onAlert;
             FolderWatcherService.OverrideWatchFolder = null;
         }
     }
