@@ -146,9 +146,10 @@ namespace Prilenia.UI.ViewModels
                 var first = new DateTime(dt.Year, dt.Month, 1);
                 var last  = first.AddMonths(1);
 
-                // This query has no owner filter and no Cashflow or SpendingOnly restriction, so
-                // the trend bars count every transaction in the month regardless of Scope.
-                var txs   = await _db.Transactions
+                // Transfers are left out and the scope applies, as in the month summary.
+                var trendQuery = _db.Transactions.Cashflow();
+                if (Scope is { } tScope) trendQuery = trendQuery.Where(t => t.Account.OwnerType == tScope);
+                var txs   = await trendQuery
                     .Where(t => t.TransactionDate >= first && t.TransactionDate < last)
                     .Select(t => t.Amount)
                     .ToListAsync();

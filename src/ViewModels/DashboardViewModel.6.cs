@@ -120,6 +120,7 @@ public partial class DashboardViewModel : ObservableObject
             var spendQuery = _db.Transactions
                 .SpendingOnly()
                 .Where(t => t.TransactionDate >= first && t.TransactionDate < last);
+            if (Scope is { } aScope) spendQuery = spendQuery.Where(t => t.Account.OwnerType == aScope);
 
             // The nullable cast makes an empty month sum to null, which is then shown as 0.
             var rawSum = await spendQuery.SumAsync(t => (double?)(double)t.Amount);

@@ -28,9 +28,8 @@ public partial class DashboardViewModel : ObservableObject
         var first   = _selectedMonth.Value;
         var now     = DateTime.Now;
         var isThisMonth = first.Year == now.Year && first.Month == now.Month;
-        // The upper bound is today for the current month, otherwise the month's last day at
-        // midnight. The query compares against this value with <=, so in a past month only
-        // last-day rows stamped exactly at midnight are included.
+        // The last day shown is today for the current month, otherwise the month's last day; the
+        // query runs to the end of that day, so rows stamped with a time of day are included.
         var today   = isThisMonth ? now.Date : first.AddMonths(1).AddDays(-1);
 
         int? scope = (int?)Scope;
@@ -40,7 +39,7 @@ public partial class DashboardViewModel : ObservableObject
             baseQuery = baseQuery.Where(t => (int?)t.Account.OwnerType == scope);
 
         var monthRows = await baseQuery
-            .Where(t => t.TransactionDate >= first && t.TransactionDate <= today)
+            .Where(t => t.TransactionDate >= first && t.TransactionDate < today.AddDays(1))
             .Select(t => new { t.TransactionDate, t.Amount })
             .ToListAsync();
 

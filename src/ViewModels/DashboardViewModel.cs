@@ -215,15 +215,26 @@ public partial class DashboardViewModel : ObservableObject
     private async Task ReloadPeriodDataAsync()
     {
         IsLoading = true;
-        await LoadRecentTransactionsAsync();
-        await LoadMonthSummaryAsync();
-        await LoadTopSpendingAndChartAsync();
-        await LoadDailySpendAsync();
-        await LoadBudgetProgressAsync();
-        await LoadInsightsAsync();
-        // Unlike LoadAsync there is no try/finally here, so an exception leaves IsLoading true and
-        // LoadError unchanged.
-        IsLoading = false;
+        LoadError = string.Empty;
+        try
+        {
+            await LoadRecentTransactionsAsync();
+            await LoadMonthSummaryAsync();
+            await LoadTopSpendingAndChartAsync();
+            await LoadDailySpendAsync();
+            await LoadBudgetProgressAsync();
+            await LoadInsightsAsync();
+        }
+        catch (Exception ex)
+        {
+            // As in LoadAsync: a corrupted DB shows the recovery message, any other failure its own.
+            var corrupt = DatabaseHealthService.IsCorruptionException(ex);
+            if (corrupt && !DatabaseHealthService.IsCorrupted) DatabaseHealthService.MarkCorrupted(ex.Message);
+            var sb = new System.Text.StringBuilder("Failed to load dashboard: ").Append(ex.Message);
+            for (var inner = ex.InnerException; inner != null; inner = inner.InnerException) sb.Append(" → ").Append(inner.Message);
+            LoadError = corrupt ? DatabaseHealthService.RecoveryMessage : sb.ToString();
+        }
+        finally { IsLoading = false; }
     }
 
     private (DateTime? MonthStart, DateTime? MonthEnd) GetPeriodRange()

@@ -2,6 +2,8 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
+using LiveChartsCore;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Prilenia.Data;
 using Prilenia.Data.Enums;
@@ -111,6 +113,38 @@ public class DashboardTests
             Assert.Equal(["Biz"], vm.Accounts.Select(a => a.Name));
             Assert.Equal(("$0", "$1,000", "+$1,000"), (vm.MonthSpending, vm.MonthIncome, vm.MonthNet));
             Assert.Empty(vm.TopSpending);
+        }
+        finally { main.SetScopeCommand.Execute("all"); }
+    }
+
+    [AvaloniaFact]
+    public async Task Charts_keep_to_the_scope_cashflow_and_times_of_day_and_a_failed_reload_shows_its_error()
+    {
+        var sp = TestSupport.NewServices();
+        var db = sp.GetRequiredService<AppDbContext>();
+        Account chk = Acct("Checking", AccountType.Checking, 2000), biz = Acct("Biz", AccountType.Checking, 3000, OwnerType.Business);
+        // A transfer, business rows, and spending with a time of day on last month's last day and today.
+        db.Transactions.AddRange(Tx(chk, M1, 3000, 1), Tx(chk, M1, -500, 2), Tx(biz, M1, 2000, 1), Tx(biz, M1, -700, 8),
+            Tx(chk, M0.AddDays(-1).AddHours(15), -100, 3), Tx(chk, DateTime.Now, -50, 4));
+        db.SaveChanges();
+        var main = sp.GetRequiredService<MainWindowViewModel>();
+        main.SetScopeCommand.Execute("personal");
+        try
+        {
+            var vm = await Loaded(sp);
+            static double[] Values(ISeries s) => s.Values!.Cast<double>().ToArray();
+            Assert.Equal([[3000.0, 0], [100.0, 50]], vm.MonthlyBarSeries.Select(Values));
+            Assert.Equal(50.0, Values(vm.DailySpendSeries[^1])[^1]);
+
+            await vm.PrevMonthCommand.ExecuteAsync(null);
+            Assert.Equal(("$100", 100.0), (vm.MonthSpending, Values(vm.DailySpendSeries[^1])[^1]));
+            await vm.SelectAllTimeCommand.ExecuteAsync(null);
+            Assert.Equal([100.0, 50], Values(vm.DailySpendSeries[0])[^2..]);
+
+            db.Database.ExecuteSqlRaw("ALTER TABLE Transactions RENAME TO Hidden");
+            await vm.SelectCurrentMonthCommand.ExecuteAsync(null);
+            Assert.StartsWith("Failed to load dashboard: SQLite Error 1: 'no such table: Transactions'", vm.LoadError);
+            Assert.False(vm.IsLoading);
         }
         finally { main.SetScopeCommand.Execute("all"); }
     }
