@@ -149,13 +149,13 @@ namespace Prilenia.UI.ViewModels
                 // Transfers are left out and the scope applies, as in the month summary.
                 var trendQuery = _db.Transactions.Cashflow();
                 if (Scope is { } tScope) trendQuery = trendQuery.Where(t => t.Account.OwnerType == tScope);
-                var txs   = await trendQuery
+                var amounts = await trendQuery
                     .Where(t => t.TransactionDate >= first && t.TransactionDate < last)
                     .Select(t => t.Amount)
                     .ToListAsync();
 
-                var sp = (double)Math.Abs(txs.Where(a => a < 0).Sum());
-                var inc= (double)txs.Where(a => a > 0).Sum();
+                var sp = (double)Math.Abs(amounts.Where(a => a < 0).Sum());
+                var inc= (double)amounts.Where(a => a > 0).Sum();
 
                 // Months with no income and no spending are dropped, so the chart can show fewer
                 // than six columns and the labels stay aligned with the values only because all

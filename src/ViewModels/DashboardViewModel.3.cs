@@ -25,8 +25,8 @@ public partial class DashboardViewModel : ObservableObject
             // This counts uncategorized rows across all transactions, not just the selected month;
             // a split transaction has its categories on its splits. A failed query only drops
             // this row.
-            var flagged = await _db.Transactions.CountAsync(t => t.CategoryId == null && !t.Splits.Any());
-            if (flagged > 0) AttentionItems.Add(new AttentionItem("\uE7BA", $"{flagged} transaction{(flagged == 1 ? "" : "s")} need a category", "use Show uncategorized on the Transactions page to see them all", "transactions"));
+            var uncategorized = await _db.Transactions.CountAsync(t => t.CategoryId == null && !t.Splits.Any());
+            if (uncategorized > 0) AttentionItems.Add(new AttentionItem("\uE7BA", $"{uncategorized} transaction{(uncategorized == 1 ? "" : "s")} need a category", "use Show uncategorized on the Transactions page to see them all", "transactions"));
         }
         catch { /* non-critical */ }
 
@@ -65,7 +65,7 @@ public partial class DashboardViewModel : ObservableObject
         }
         catch { }
 
-        /* Budget overruns (computed in LoadSpendingAsync) */
+        /* Budget overruns (computed in LoadBudgetProgressAsync) */
         if (_budgetOverAmount > 0) AttentionItems.Add(new AttentionItem("\uE9D2", $"Budget exceeded by ${_budgetOverAmount:N0}", BudgetMonthLabel, "budgets"));
 
         HasAttention = AttentionItems.Count > 0;

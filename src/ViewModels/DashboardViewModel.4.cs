@@ -35,11 +35,6 @@ public partial class DashboardViewModel : ObservableObject
         OnPropertyChanged(nameof(HasProgressRow));
     }
 
-    // ---- Glance strip ----
-
-    // ---- Month hero ----
-
-
     /// <summary>
     /// Yields one row per spending line for category totals. A split transaction contributes only
     /// its negative splits, even when a split has no category. An unsplit transaction counts only

@@ -68,14 +68,14 @@ public partial class DashboardViewModel : ObservableObject
             catch { }
         }
 
-        decimal assets2 = 0, debt = 0, debtInterest = 0;
+        decimal accountAssets = 0, debt = 0, debtInterest = 0;
         decimal maxApr = 0; string maxAprName = "";
         Accounts.Clear();
         foreach (var a in all)
         {
             Accounts.Add(SummaryItem(a));
 
-            if (a.Balance >= 0) assets2 += a.Balance;
+            if (a.Balance >= 0) accountAssets += a.Balance;
             else
             {
                 debt += Math.Abs(a.Balance);
@@ -91,7 +91,7 @@ public partial class DashboardViewModel : ObservableObject
             }
         }
 
-        var totalAssets = assets2 + investTotal;
+        var totalAssets = accountAssets + investTotal;
         TotalAssets = $"${totalAssets:N0}";
         TotalDebt = $"${debt:N0}";
         var net = totalAssets - debt;

@@ -123,7 +123,7 @@ public partial class DashboardViewModel : ObservableObject
             if (Scope is { } aScope) spendQuery = spendQuery.Where(t => t.Account.OwnerType == aScope);
 
             // The nullable cast makes an empty month sum to null, which is then shown as 0.
-            var rawSum = await spendQuery.SumAsync(t => (double?)(double)t.Amount);
+            var rawSum = await spendQuery.SumAsync(t => (double?)t.Amount);
             monthList.Add(Math.Abs(rawSum ?? 0));
             labels.Add(month.ToString("MMM"));
         }
@@ -136,7 +136,7 @@ public partial class DashboardViewModel : ObservableObject
             Stroke = null,
             MaxBarWidth = 22,
             XToolTipLabelFormatter = point =>
-                $"{labels[(int)point.Index]}: ${(int)(point.Model):N0}"
+                $"{labels[point.Index]}: ${(int)(point.Model):N0}"
         });
 
         DailyXAxes.Clear();

@@ -30,16 +30,16 @@ public partial class DashboardViewModel : ObservableObject
         var isThisMonth = first.Year == now.Year && first.Month == now.Month;
         // The last day shown is today for the current month, otherwise the month's last day; the
         // query runs to the end of that day, so rows stamped with a time of day are included.
-        var today   = isThisMonth ? now.Date : first.AddMonths(1).AddDays(-1);
+        var lastDay = isThisMonth ? now.Date : first.AddMonths(1).AddDays(-1);
 
-        int? scope = (int?)Scope;
+        var scope = Scope;
 
-        var baseQuery = TransactionAggregations.SpendingOnly(_db.Transactions);
+        var baseQuery = _db.Transactions.SpendingOnly();
         if (scope.HasValue)
-            baseQuery = baseQuery.Where(t => (int?)t.Account.OwnerType == scope);
+            baseQuery = baseQuery.Where(t => t.Account.OwnerType == scope);
 
         var monthRows = await baseQuery
-            .Where(t => t.TransactionDate >= first && t.TransactionDate < today.AddDays(1))
+            .Where(t => t.TransactionDate >= first && t.TransactionDate < lastDay.AddDays(1))
             .Select(t => new { t.TransactionDate, t.Amount })
             .ToListAsync();
 
@@ -48,16 +48,14 @@ public partial class DashboardViewModel : ObservableObject
         if (!monthRows.Any()) { HasDailyData = false; return; }
 
         var dailyTotals = new List<double>();
-        var dayLabels = new List<string>();
         double running = 0;
-        for (var d = first.Date; d <= today; d = d.AddDays(1))
+        for (var d = first.Date; d <= lastDay; d = d.AddDays(1))
         {
             // Amounts are negated, so money out adds to the total and a refund takes from it.
             // The running sum makes each point cumulative: daily spends of 10, 0 and 5 plot as 10,
             // 10 and 15.
             running += (double)monthRows.Where(t => t.TransactionDate.Date == d).Sum(t => -t.Amount);
             dailyTotals.Add(running);
-            dayLabels.Add(d.Day % 5 == 0 || d.Day == 1 ? d.Day.ToString() : "");
         }
 
         // Index i on the chart maps to first plus i days, which lets the tooltip and axis labels
@@ -71,9 +69,9 @@ public partial class DashboardViewModel : ObservableObject
         List<double>? typical = null;
         var histStart = first.AddMonths(-3);
 
-        var histBase = TransactionAggregations.SpendingOnly(_db.Transactions);
+        var histBase = _db.Transactions.SpendingOnly();
         if (scope.HasValue)
-            histBase = histBase.Where(t => (int?)t.Account.OwnerType == scope);
+            histBase = histBase.Where(t => t.Account.OwnerType == scope);
 
         var histRows = await histBase
             .Where(t => t.TransactionDate >= histStart && t.TransactionDate < first)
@@ -88,14 +86,14 @@ public partial class DashboardViewModel : ObservableObject
             var cumSums = new double[daysInMonth];
             foreach (var mg in byMonth)
             {
-                double running2 = 0;
+                double monthRunning = 0;
                 // The loop runs for the selected month's day count. A history month with a day 31
                 // loses it when the selected month has 30 days, and a shorter history month adds
                 // nothing on its later days, so it stays flat there.
                 for (int d = 1; d <= daysInMonth; d++)
                 {
-                    running2 += (double)mg.Where(t => t.TransactionDate.Day == d).Sum(t => -t.Amount);
-                    cumSums[d - 1] += running2;
+                    monthRunning += (double)mg.Where(t => t.TransactionDate.Day == d).Sum(t => -t.Amount);
+                    cumSums[d - 1] += monthRunning;
                 }
             }
             typical = cumSums.Select(v => v / byMonth.Count).ToList();

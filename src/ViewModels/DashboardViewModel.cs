@@ -300,12 +300,11 @@ public partial class DashboardViewModel : ObservableObject
         if (!current.HasValue || current.Value != thisMonthStart)
             return;
 
-        var thisStart = thisMonthStart;
         var thisEnd = thisMonthStart.AddMonths(1);
         var lastStart = thisMonthStart.AddMonths(-1);
 
-        await AddCategoryDeltaInsightsAsync(thisStart, thisEnd, lastStart);
-        await AddTopMerchantInsightAsync(thisStart, thisEnd);
+        await AddCategoryDeltaInsightsAsync(thisMonthStart, thisEnd, lastStart);
+        await AddTopMerchantInsightAsync(thisMonthStart, thisEnd);
 
         HasInsights = Insights.Count > 0;
         // InsightColumns is a computed property with no generated notification, so it is raised by
@@ -316,10 +315,10 @@ public partial class DashboardViewModel : ObservableObject
     private async Task AddCategoryDeltaInsightsAsync(DateTime thisStart, DateTime thisEnd, DateTime lastStart)
     {
         // Per-transaction amount accounting handles split and non-split category names.
-        var q = TransactionAggregations.SpendingOnly(
-            _db.Transactions
+        var q = _db.Transactions
                 .Include(t => t.Category)
-                .Include(t => t.Splits).ThenInclude(s => s.Category));
+                .Include(t => t.Splits).ThenInclude(s => s.Category)
+                .SpendingOnly();
 
         // The scope is copied to a local value so the query captures a plain OwnerType rather than
         // reading the static property during translation.
@@ -372,7 +371,7 @@ public partial class DashboardViewModel : ObservableObject
         var top = deltas.OrderByDescending(d => Math.Abs(d.deltaAmt)).Take(2).ToList();
         foreach (var d in top)
         {
-            string category;
+            string body;
             string color;
             string glyph;
 
@@ -380,30 +379,30 @@ public partial class DashboardViewModel : ObservableObject
             // double.MaxValue and would otherwise print through the "% up" text.
             if (d.lastAmt == 0)
             {
-                category = $"${d.thisAmt:N0} this month (new category)";
+                body = $"${d.thisAmt:N0} this month (new category)";
                 color = "#1E6EC8";
                 glyph = "\uE8A7";
             }
             else if (d.deltaAmt > 0)
             {
-                category = $"${d.thisAmt:N0} this month, ${d.deltaAmt:N0} more ({d.pct:F0}% up)";
+                body = $"${d.thisAmt:N0} this month, ${d.deltaAmt:N0} more ({d.pct:F0}% up)";
                 color = "#C0392B";
                 glyph = "\uE8A7";
             }
             else if (d.thisAmt == 0)
             {
-                category = $"Nothing yet this month - ${d.lastAmt:N0} last month";
+                body = $"Nothing yet this month - ${d.lastAmt:N0} last month";
                 color = "#1A7A3C";
                 glyph = "\uE74B";
             }
             else
             {
-                category = $"${d.thisAmt:N0} this month, ${Math.Abs(d.deltaAmt):N0} less ({Math.Abs(d.pct):F0}% down)";
+                body = $"${d.thisAmt:N0} this month, ${Math.Abs(d.deltaAmt):N0} less ({Math.Abs(d.pct):F0}% down)";
                 color = "#1A7A3C";
                 glyph = "\uE74B";
             }
 
-            Insights.Add(new InsightCard(glyph, d.cat, category, color));
+            Insights.Add(new InsightCard(glyph, d.cat, body, color));
         }
     }
 

@@ -19,23 +19,23 @@ public partial class DashboardView : UserControl
     public DashboardView()
     {
         InitializeComponent();
-        AttentionList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildInsightItem());
+        AttentionList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildAttentionItem());
         // The panel inherits the ItemsControl's data context, the DashboardViewModel, which holds
         // InsightColumns.
         InsightsList.ItemsPanel = new FuncTemplate<Panel?>(BuildInsightPanel);
     }
 
     /// <summary>
-    /// Builds one insight row whose bindings (OpenCommand, Icon, Text, Detail) resolve against the
+    /// Builds one attention row whose bindings (OpenCommand, Icon, Text, Detail) resolve against the
     /// row's own data context, so one builder serves every item.
     /// </summary>
-    private static Control BuildInsightItem()
+    private static Control BuildAttentionItem()
     {
         var button = new Button();
         button[!Button.CommandProperty] = new Binding("OpenCommand");
         // Fully transparent rather than no brush, so the whole row still takes pointer hits and
         // shows the hover highlight.
-        button.Background = new ImmutableSolidColorBrush(0x00FFFFFFu);
+        button.Background = new ImmutableSolidColorBrush(Colors.Transparent);
         button.BorderThickness = new Thickness(0, 0, 0, 0);
         button.Padding = new Thickness(0, 0, 0, 0);
         button.HorizontalAlignment = HorizontalAlignment.Stretch;
