@@ -208,10 +208,10 @@ namespace Prilenia.UI.Services
             var json = JsonSerializer.Serialize(stored, new JsonSerializerOptions { WriteIndented = true });
             // The temp file sits next to the target, so the Move is a rename on the same volume,
             // not a copy. A stale .tmp left by an earlier crash is overwritten.
-            var targetPath = SettingsPath + ".tmp";
-            File.WriteAllText(targetPath, json);
+            var tempPath = SettingsPath + ".tmp";
+            File.WriteAllText(tempPath, json);
             // Without overwrite: true the Move throws as soon as settings.json exists.
-            File.Move(targetPath, SettingsPath, overwrite: true);
+            File.Move(tempPath, SettingsPath, overwrite: true);
 
             // The file holds ciphertext now, but it is still user data: keep it readable
             // only by its owner. Windows profile folders are already per-user.

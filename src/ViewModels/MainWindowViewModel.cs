@@ -157,10 +157,10 @@ namespace Prilenia.UI.ViewModels
                 // saved value is a comma list such as "planning,system", as written by
                 // SaveNavGroups.
                 var collapsed = (s.CollapsedNavGroups ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries);
-                OverviewExpanded  = !System.Linq.Enumerable.Contains(collapsed, "overview");
-                PlanningExpanded  = !System.Linq.Enumerable.Contains(collapsed, "planning");
-                InsightsExpanded  = !System.Linq.Enumerable.Contains(collapsed, "insights");
-                SystemExpanded    = !System.Linq.Enumerable.Contains(collapsed, "system");
+                OverviewExpanded  = !collapsed.Contains("overview");
+                PlanningExpanded  = !collapsed.Contains("planning");
+                InsightsExpanded  = !collapsed.Contains("insights");
+                SystemExpanded    = !collapsed.Contains("system");
             }
             catch { }
             finally { _restoringNavGroups = false; }
@@ -287,7 +287,7 @@ namespace Prilenia.UI.ViewModels
 
             // Set initial view directly without going through command
             NavigateTo("dashboard");
-            LoadNetWorthWithRetryAsync();
+            LoadNetWorthAfterDelayAsync();
             LoadLastImportAsync();
             RefreshDatabaseHealth();
 
@@ -481,7 +481,7 @@ namespace Prilenia.UI.ViewModels
             return dt.ToString("MMM d");
         }
 
-        private async Task LoadNetWorthWithRetryAsync()
+        private async Task LoadNetWorthAfterDelayAsync()
         {
             // DB may still be initializing — small delay then load
             await Task.Delay(1500);
@@ -587,8 +587,8 @@ namespace Prilenia.UI.ViewModels
                 // transactions page is still current then.
                 Task.Delay(150).ContinueWith(_ => Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                 {
-                    if (CurrentView is TransactionsViewModel vm2)
-                        vm2.AddTransactionCommand.Execute(null);
+                    if (CurrentView is TransactionsViewModel transactions)
+                        transactions.AddTransactionCommand.Execute(null);
                 }));
             }
         }
@@ -757,7 +757,7 @@ namespace Prilenia.UI.ViewModels
             }
         }
 
-        // Property changed: overlay
+        // ── Overlay show/hide ────────────────────────────────────────
         public void ShowOverlay(object content)
         {
             OverlayContent = content;

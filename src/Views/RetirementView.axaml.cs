@@ -4,6 +4,6 @@ public partial class RetirementView : Avalonia.Controls.UserControl
     public RetirementView()
     {
         // Loads the compiled layout; without it the view stays empty.
-        InitializeComponent(true);
+        InitializeComponent();
     }
 }

@@ -7,6 +7,6 @@ public partial class SettingsView : UserControl
 {
     public SettingsView()
     {
-        InitializeComponent(true);
+        InitializeComponent();
     }
 }
