@@ -90,7 +90,7 @@ public partial class App : Application
         }
         catch (Exception ex) when (DatabaseHealthService.IsCorruptionException(ex))
         {
-            var file = UserSettingsService.GetConnectionString(settings)["Data Source=".Length..];
+            var file = UserSettingsService.GetDatabaseFile(settings);
             DatabaseHealthService.MarkCorrupted(
                 $"The database file {file} is damaged or is not a database ({ex.Message}). " +
                 "To restore a backup, close the program and copy one from the Backups folder shown in Settings over this file.");

@@ -13,13 +13,13 @@ public static class DatabaseBackupService
     private const string StampFormat = "yyyyMMdd-HHmmss-fff";
 
     /// <summary>Backups in the settings folder.</summary>
-    public static string Folder => Path.Combine(Path.GetDirectoryName(UserSettingsService.SettingsPath)!, "Backups");
+    public static string Folder => Path.Combine(UserSettingsService.SettingsDir, "Backups");
 
     /// <summary>Called at start (onExit false) and on exit (onExit true).</summary>
     public static void Run(UserSettings settings, bool onExit)
     {
         if (!settings.AutoBackupEnabled || (onExit && !settings.AutoBackupOnExit)) return;
-        var file = new SqliteConnectionStringBuilder(UserSettingsService.GetConnectionString(settings)).DataSource;
+        var file = UserSettingsService.GetDatabaseFile(settings);
         if (!File.Exists(file)) return;
 
         var folder = Folder;

@@ -15,7 +15,7 @@ public static class EncryptionService
     private static readonly object KeyLock = new();
 
     private static string KeyPath =>
-        Path.Combine(Path.GetDirectoryName(UserSettingsService.SettingsPath)!, "settings.key");
+        Path.Combine(UserSettingsService.SettingsDir, "settings.key");
 
     public static string Encrypt(string plain)
     {
@@ -55,7 +55,7 @@ public static class EncryptionService
                 var existing = File.ReadAllBytes(KeyPath);
                 if (existing.Length == 32) return existing;
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(KeyPath)!);
+            Directory.CreateDirectory(UserSettingsService.SettingsDir);
             var key = RandomNumberGenerator.GetBytes(32);
             File.WriteAllBytes(KeyPath, key);
             if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))

@@ -18,7 +18,7 @@ public class FolderWatcherService(IServiceProvider services)
 
     /// <summary>The default folder: Import in the settings folder.</summary>
     public static string DefaultFolder =>
-        Path.Combine(Path.GetDirectoryName(UserSettingsService.SettingsPath)!, "Import");
+        Path.Combine(UserSettingsService.SettingsDir, "Import");
 
     private FileSystemWatcher? _watcher;
 

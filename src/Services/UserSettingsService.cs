@@ -17,7 +17,7 @@ namespace Prilenia.UI.Services
         /// ApplicationData resolves per OS account, so each user gets a separate settings folder.
         /// It is created when missing; otherwise it reads as "" and the start folder would be used.
         /// </summary>
-        private static readonly string SettingsDir = Path.Combine(
+        public static readonly string SettingsDir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Prilenia");
         /// <summary>
         /// IsFirstRun only checks whether this file exists.
@@ -260,6 +260,9 @@ namespace Prilenia.UI.Services
             }
             return $"{prefix}{file}";
         }
+
+        /// <summary>The local database file: the connection string without its "Data Source=".</summary>
+        public static string GetDatabaseFile(UserSettings s) => GetConnectionString(s)["Data Source=".Length..];
 
         /// <summary>
         /// Null or empty is stored as "", which DecryptOrEmpty reads back as "", so an unset secret

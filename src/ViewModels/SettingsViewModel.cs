@@ -54,7 +54,7 @@ public partial class SettingsViewModel : ObservableObject
             ? FolderWatcherService.DefaultFolder
             : s.WatchFolder;
         DatabaseFile = s.DatabaseMode == DatabaseMode.Local
-            ? UserSettingsService.GetConnectionString(s)["Data Source=".Length..]
+            ? UserSettingsService.GetDatabaseFile(s)
             : "Network mode: the database is on the PostgreSQL server, not in a file here.";
     }
 
