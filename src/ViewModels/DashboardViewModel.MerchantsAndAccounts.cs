@@ -61,9 +61,7 @@ public partial class DashboardViewModel : ObservableObject
             {
                 var assets = await _db.Assets.Where(a => a.IsActive).ToListAsync();
                 foreach (var a in assets)
-                    investTotal += (a.AssetType == AssetType.Cryptocurrency && a.CryptoQty != null && a.LivePrice != null)
-                        ? a.CryptoQty.Value * a.LivePrice.Value
-                        : a.CurrentValue;
+                    investTotal += a.Value;
             }
             catch { }
         }

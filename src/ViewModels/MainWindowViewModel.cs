@@ -679,10 +679,7 @@ namespace Prilenia.UI.ViewModels
                             // A crypto asset is valued at quantity times live price only when both
                             // are present; otherwise CurrentValue is used. For example, 0.5 ×
                             // 40,000 gives 20,000.
-                            assetsTotal += (a.AssetType == AssetType.Cryptocurrency
-                                            && a.CryptoQty.HasValue && a.LivePrice.HasValue)
-                                ? a.CryptoQty.Value * a.LivePrice.Value
-                                : a.CurrentValue;
+                            assetsTotal += a.Value;
                         }
                     }
                     catch { }

@@ -48,10 +48,7 @@ public partial class NetWorthViewModel(AppDbContext db) : ObservableObject
         Assets.Clear();
         foreach (var a in assets)
         {
-            // Crypto is quantity × live price when both are known, else its stored value.
-            var value = a.AssetType == AssetType.Cryptocurrency && a.CryptoQty != null && a.LivePrice != null
-                ? a.CryptoQty.Value * a.LivePrice.Value
-                : a.CurrentValue;
+            var value = a.Value;
             Assets.Add(new NetWorthAssetItem(a.Name, a.AssetType == AssetType.Cryptocurrency ? "Crypto" : "Other",
                 $"{(value < 0 ? "-" : "")}${Math.Abs(value):N2}"));
             assetTotal += value;

@@ -67,6 +67,12 @@ public class Asset
     public decimal? CryptoQty { get; set; }
     public decimal? LivePrice { get; set; }
     public bool IsActive { get; set; } = true;
+
+    /// <summary>Crypto is quantity × live price when both are known, else its stored value.</summary>
+    [NotMapped]
+    public decimal Value => AssetType == AssetType.Cryptocurrency && CryptoQty != null && LivePrice != null
+        ? CryptoQty.Value * LivePrice.Value
+        : CurrentValue;
 }
 
 public class Budget
