@@ -225,15 +225,7 @@ public partial class DashboardViewModel : ObservableObject
             await LoadBudgetProgressAsync();
             await LoadInsightsAsync();
         }
-        catch (Exception ex)
-        {
-            // As in LoadAsync: a corrupted DB shows the recovery message, any other failure its own.
-            var corrupt = DatabaseHealthService.IsCorruptionException(ex);
-            if (corrupt && !DatabaseHealthService.IsCorrupted) DatabaseHealthService.MarkCorrupted(ex.Message);
-            var sb = new System.Text.StringBuilder("Failed to load dashboard: ").Append(ex.Message);
-            for (var inner = ex.InnerException; inner != null; inner = inner.InnerException) sb.Append(" → ").Append(inner.Message);
-            LoadError = corrupt ? DatabaseHealthService.RecoveryMessage : sb.ToString();
-        }
+        catch (Exception ex) { ShowLoadError(ex); }
         finally { IsLoading = false; }
     }
 
@@ -266,27 +258,29 @@ public partial class DashboardViewModel : ObservableObject
             await LoadAttentionAsync();
             await LoadInsightsAsync();
         }
-        catch (Exception ex)
-        {
-            // A corrupted DB would keep poisoning every later query through the shared
-            // context — short-circuit to the recovery message instead of this VM's own.
-            if (DatabaseHealthService.IsCorruptionException(ex))
-            {
-                if (!DatabaseHealthService.IsCorrupted) DatabaseHealthService.MarkCorrupted(ex.Message);
-                LoadError = DatabaseHealthService.RecoveryMessage;
-            }
-            else
-            {
-                var sb = new System.Text.StringBuilder();
-                sb.Append("Failed to load dashboard: ").Append(ex.Message);
-                // Inner exception messages are appended in order so the root cause shows in the
-                // single error line, such as "Failed to load dashboard: A → B".
-                for (var inner = ex.InnerException; inner != null; inner = inner.InnerException)
-                    sb.Append(" → ").Append(inner.Message);
-                LoadError = sb.ToString();
-            }
-        }
+        catch (Exception ex) { ShowLoadError(ex); }
         finally { IsLoading = false; }
+    }
+
+    private void ShowLoadError(Exception ex)
+    {
+        // A corrupted DB would keep poisoning every later query through the shared
+        // context — short-circuit to the recovery message instead of this VM's own.
+        if (DatabaseHealthService.IsCorruptionException(ex))
+        {
+            if (!DatabaseHealthService.IsCorrupted) DatabaseHealthService.MarkCorrupted(ex.Message);
+            LoadError = DatabaseHealthService.RecoveryMessage;
+        }
+        else
+        {
+            var sb = new System.Text.StringBuilder();
+            sb.Append("Failed to load dashboard: ").Append(ex.Message);
+            // Inner exception messages are appended in order so the root cause shows in the
+            // single error line, such as "Failed to load dashboard: A → B".
+            for (var inner = ex.InnerException; inner != null; inner = inner.InnerException)
+                sb.Append(" → ").Append(inner.Message);
+            LoadError = sb.ToString();
+        }
     }
 
     private async Task LoadInsightsAsync()
