@@ -39,17 +39,16 @@ public partial class App : Application
         }
 
         var services = new ServiceCollection();
-        // Page view models resolved from the root share its one context. Npgsql's calls are truly
-        // asynchronous, so two pages loading at once (the start makes two dashboards) would use that
-        // context concurrently: on PostgreSQL each resolve gets a context of its own.
-        services.AddDbContext<AppDbContext>(Configure,
-            network ? ServiceLifetime.Transient : ServiceLifetime.Scoped, ServiceLifetime.Singleton);
+        // Page view models are resolved from the root, so each resolve gets a context of its own: a page
+        // opened later reads what an import or a sync saved through another context since, and two
+        // pages loading at once (the start makes two dashboards) never share one.
+        services.AddDbContext<AppDbContext>(Configure, ServiceLifetime.Transient, ServiceLifetime.Singleton);
         services.AddDbContextFactory<AppDbContext>(Configure);
         services.AddTransient(_ => UserSettingsService.Load());
         services.AddSingleton<HttpClient>();
 
         services.AddScoped<RecurringDetectionService>();
-        services.AddScoped<GoalsService>();
+        services.AddTransient<GoalsService>();
         services.AddScoped<TransactionRulesService>();
         services.AddScoped<BackgroundSyncService>();
         services.AddScoped<SpendingAlertService>();

@@ -303,6 +303,6 @@ public class BankSyncTests
         vm.ImportAccount = vm.Accounts.Single();
         await vm.ImportCsvCommand.ExecuteAsync(null);
         Assert.StartsWith("Imported 1 ", vm.ImportMessage);
-        Assert.Equal(-9m, (await db.Accounts.SingleAsync()).Balance);
+        Assert.Equal(-9m, (await sp.GetRequiredService<AppDbContext>().Accounts.SingleAsync()).Balance);
     }
 }

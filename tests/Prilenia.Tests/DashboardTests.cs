@@ -169,6 +169,9 @@ public class DashboardTests
         Assert.Equal("≈ $1,985 left after upcoming bills (30d)", vm.CashAfterBills);
         Assert.Equal(("Card payoff", 50.0, "#facc15", 0.5), (vm.DebtGoalName, vm.DebtGoalPct, vm.DebtGoalColor, vm.DebtGoalProgress));
         Assert.Equal((true, 0, 3), (vm.HasProgressRow, vm.DebtColumn, vm.DebtSpan));
+        // A balance saved past this context (as a dropped file's import saves it) shows on the next dashboard.
+        db.Accounts.Where(a => a.Id == card.Id).ExecuteUpdate(s => s.SetProperty(a => a.Balance, -750m));
+        Assert.Equal(("$1,250", 75.0), ((vm = await Loaded(sp)).NetWorth, vm.DebtGoalPct));
     }
 
     [AvaloniaFact]
