@@ -28,13 +28,12 @@ public partial class NetWorthViewModel(AppDbContext db) : ObservableObject
     public async Task LoadAsync()
     {
         var scope = MainWindowViewModel.CurrentScopeFilter;
-        // No tracking: the context is shared with other pages, whose tracked rows could be stale.
-        var accounts = await db.Accounts.AsNoTracking().Where(a => a.IsActive)
+        var accounts = await db.Accounts.Where(a => a.IsActive)
             .Where(a => scope == null || a.OwnerType == scope)
             .OrderBy(a => a.AccountType).ThenBy(a => a.Name).ToListAsync();
         // Assets carry no owner type, so they count only in the All scope, as in the top bar.
         var assets = scope == null
-            ? await db.Assets.AsNoTracking().Where(a => a.IsActive).OrderBy(a => a.Name).ToListAsync()
+            ? await db.Assets.Where(a => a.IsActive).OrderBy(a => a.Name).ToListAsync()
             : new List<Asset>();
 
         decimal assetTotal = 0, debt = 0;
