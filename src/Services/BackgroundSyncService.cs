@@ -36,7 +36,11 @@ public class BackgroundSyncService(AppDbContext db, HttpClient http)
                 catch (Exception) { failed.Add(connection.Name); }
             }
         }
-        catch (Exception) { }
+        catch (Exception)
+        {
+            SyncStatusChanged?.Invoke("Sync failed");
+            return;
+        }
         var status = $"Last sync {DateTime.Now:h:mm tt}";
         if (failed.Count > 0) status += $" · {string.Join(", ", failed)} failed";
         SyncStatusChanged?.Invoke(status);

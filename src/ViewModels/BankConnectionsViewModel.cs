@@ -26,12 +26,24 @@ public partial class BankConnectionsViewModel(AppDbContext db) : ObservableObjec
     // ── Manual import ──
     [ObservableProperty] private Account? _importAccount;
     [ObservableProperty] private string _importMessage = "";
+    [ObservableProperty] private string _loadError = "";
 
     public async Task LoadAsync()
     {
-        // Not tracked: a sync in another context updates LastSyncedAt.
-        var connections = await db.BankConnections.AsNoTracking().OrderBy(c => c.Name).ToListAsync();
-        var accounts = await db.Accounts.Where(a => a.IsActive).OrderBy(a => a.Name).ToListAsync();
+        List<BankConnection> connections;
+        List<Account> accounts;
+        LoadError = "";
+        try
+        {
+            // Not tracked: a sync in another context updates LastSyncedAt.
+            connections = await db.BankConnections.AsNoTracking().OrderBy(c => c.Name).ToListAsync();
+            accounts = await db.Accounts.Where(a => a.IsActive).OrderBy(a => a.Name).ToListAsync();
+        }
+        catch (Exception ex)
+        {
+            LoadError = DashboardViewModel.LoadErrorText(ex, "bank connections");
+            return;
+        }
         Connections.Clear();
         foreach (var c in connections) Connections.Add(c);
         Accounts.Clear();

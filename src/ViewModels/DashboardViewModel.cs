@@ -262,25 +262,26 @@ public partial class DashboardViewModel : ObservableObject
         finally { IsLoading = false; }
     }
 
-    private void ShowLoadError(Exception ex)
+    private void ShowLoadError(Exception ex) => LoadError = LoadErrorText(ex, "dashboard");
+
+    /// <summary>A page's load-failure line: the recovery message for a damaged database, else
+    /// "Failed to load {page}: …".</summary>
+    public static string LoadErrorText(Exception ex, string page)
     {
-        // A corrupted DB would keep poisoning every later query through the shared
-        // context — short-circuit to the recovery message instead of this VM's own.
+        // A corrupted DB would keep poisoning every later query — short-circuit to the
+        // recovery message instead of this page's own.
         if (DatabaseHealthService.IsCorruptionException(ex))
         {
             if (!DatabaseHealthService.IsCorrupted) DatabaseHealthService.MarkCorrupted(ex.Message);
-            LoadError = DatabaseHealthService.RecoveryMessage;
+            return DatabaseHealthService.RecoveryMessage;
         }
-        else
-        {
-            var sb = new System.Text.StringBuilder();
-            sb.Append("Failed to load dashboard: ").Append(ex.Message);
-            // Inner exception messages are appended in order so the root cause shows in the
-            // single error line, such as "Failed to load dashboard: A → B".
-            for (var inner = ex.InnerException; inner != null; inner = inner.InnerException)
-                sb.Append(" → ").Append(inner.Message);
-            LoadError = sb.ToString();
-        }
+        var sb = new System.Text.StringBuilder();
+        sb.Append("Failed to load ").Append(page).Append(": ").Append(ex.Message);
+        // Inner exception messages are appended in order so the root cause shows in the
+        // single error line, such as "Failed to load dashboard: A → B".
+        for (var inner = ex.InnerException; inner != null; inner = inner.InnerException)
+            sb.Append(" → ").Append(inner.Message);
+        return sb.ToString();
     }
 
     private async Task LoadInsightsAsync()

@@ -24,17 +24,29 @@ public partial class NetWorthViewModel(AppDbContext db) : ObservableObject
     [ObservableProperty] private string _totalDebt     = "$0";
     [ObservableProperty] private string _netWorth      = "$0";
     [ObservableProperty] private string _netWorthColor = "#1A7A3C";
+    [ObservableProperty] private string _loadError     = "";
 
     public async Task LoadAsync()
     {
         var scope = MainWindowViewModel.CurrentScopeFilter;
-        var accounts = await db.Accounts.Where(a => a.IsActive)
-            .Where(a => scope == null || a.OwnerType == scope)
-            .OrderBy(a => a.AccountType).ThenBy(a => a.Name).ToListAsync();
-        // Assets carry no owner type, so they count only in the All scope, as in the top bar.
-        var assets = scope == null
-            ? await db.Assets.Where(a => a.IsActive).OrderBy(a => a.Name).ToListAsync()
-            : new List<Asset>();
+        List<Account> accounts;
+        List<Asset> assets;
+        LoadError = "";
+        try
+        {
+            accounts = await db.Accounts.Where(a => a.IsActive)
+                .Where(a => scope == null || a.OwnerType == scope)
+                .OrderBy(a => a.AccountType).ThenBy(a => a.Name).ToListAsync();
+            // Assets carry no owner type, so they count only in the All scope, as in the top bar.
+            assets = scope == null
+                ? await db.Assets.Where(a => a.IsActive).OrderBy(a => a.Name).ToListAsync()
+                : new List<Asset>();
+        }
+        catch (Exception ex)
+        {
+            LoadError = DashboardViewModel.LoadErrorText(ex, "net worth");
+            return;
+        }
 
         decimal assetTotal = 0, debt = 0;
         Accounts.Clear();

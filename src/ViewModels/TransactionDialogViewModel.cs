@@ -35,11 +35,15 @@ public partial class TransactionDialogViewModel(IDbContextFactory<AppDbContext> 
 
     public async Task LoadAsync()
     {
-        await using var db = await dbFactory.CreateDbContextAsync();
-        foreach (var a in await db.Accounts.Where(a => a.IsActive).OrderBy(a => a.Name).ToListAsync())
-            Accounts.Add(a);
-        foreach (var c in await db.Categories.OrderBy(c => c.Name).ToListAsync())
-            Categories.Add(c);
+        try
+        {
+            await using var db = await dbFactory.CreateDbContextAsync();
+            foreach (var a in await db.Accounts.Where(a => a.IsActive).OrderBy(a => a.Name).ToListAsync())
+                Accounts.Add(a);
+            foreach (var c in await db.Categories.OrderBy(c => c.Name).ToListAsync())
+                Categories.Add(c);
+        }
+        catch (Exception ex) { ErrorMessage = DashboardViewModel.LoadErrorText(ex, "accounts and categories"); }
     }
 
     partial void OnAmountChanged(decimal value) => UpdateRemaining();

@@ -86,7 +86,7 @@ public class SettingsPageTests
     }
 
     [AvaloniaFact]
-    public void A_corrupt_database_opens_with_the_recovery_banner()
+    public async Task A_corrupt_database_opens_with_the_recovery_banner()
     {
         var settings = TestSupport.NewSettings();
         var file = UserSettingsService.GetConnectionString(settings)["Data Source=".Length..];
@@ -101,6 +101,9 @@ public class SettingsPageTests
         Assert.True(main.IsDatabaseCorrupted);
         Assert.Contains(file, main.DatabaseRecoveryMessage);
         Assert.Empty(Backups(file));
+        main.NavNetWorthCommand.Execute(null); // the page stays up and shows the recovery message
+        await Assert.IsType<NetWorthViewModel>(main.CurrentView).LoadAsync();
+        Assert.Equal(main.DatabaseRecoveryMessage, ((NetWorthViewModel)main.CurrentView).LoadError);
         main.OpenSettingsForRecoveryCommand.Execute(null);
         Assert.Equal(file, Assert.IsType<SettingsViewModel>(main.CurrentView).DatabaseFile);
     }
