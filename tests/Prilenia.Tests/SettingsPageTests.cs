@@ -89,7 +89,7 @@ public class SettingsPageTests
     public async Task A_corrupt_database_opens_with_the_recovery_banner()
     {
         var settings = TestSupport.NewSettings();
-        var file = UserSettingsService.GetConnectionString(settings)["Data Source=".Length..];
+        var file = UserSettingsService.GetDatabaseFile(settings);
         File.WriteAllText(file, new string('x', 4096));
         var services = App.BuildServices(settings);
         App.InitializeDatabase(services, settings);
@@ -113,7 +113,7 @@ public class SettingsPageTests
     {
         var settings = TestSupport.NewSettings();
         settings.AutoBackupKeepCount = 3;
-        var file = UserSettingsService.GetConnectionString(settings)["Data Source=".Length..];
+        var file = UserSettingsService.GetDatabaseFile(settings);
         DatabaseBackupService.Run(settings, onExit: false);
         Assert.Empty(Backups(file)); // no file, no backup
 
